@@ -1,0 +1,6 @@
+using HarmonyLib;
+using UnityEngine;
+
+namespace BodyReplacer;
+
+internal sealed class ArmorClothPiece : MonoBehaviour { }
