@@ -57,9 +57,9 @@ namespace BodyReplacer
         {
             Instance = this;
             Log = base.Logger;
-            CyvaNix.ModSettings.MainConfig.InitConfigs(base.Config);
+            MainConfig.InitConfigs(base.Config);
             CyvaNix.ModSettings.Translations.Load(this);
-            CyvaNix.ModSettings.ZalrotroSettings.Init(base.Config);
+            ZalrotroSettings.Init(base.Config);
             CyvaNix.ModSettings.ModSettings.Init(this);
 
             // Headless/dedicated servers have no renderer or asset bundles.
@@ -136,7 +136,7 @@ namespace BodyReplacer
         {
             harmony?.UnpatchSelf();
             CyvaNix.ModSettings.Translations.Unload();
-            CyvaNix.ModSettings.ZalrotroSettings.Dispose();
+            ZalrotroSettings.Dispose();
             ZalrotroVisual.DisposeShape();
             foreach (var follower in UnityEngine.Object.FindObjectsByType<ZalrotroVisual>(FindObjectsSortMode.None))
             {

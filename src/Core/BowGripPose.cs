@@ -50,7 +50,7 @@ namespace BodyReplacer
             // Finger poses are taken from the left hand's own bow pose where it has one, otherwise
             // mapped from the female rig's rest pose onto this one.
             var zalrotro = GripData.Left;
-            var rig = GripData.Hers(female: true);
+            var rig = GripData.Hers(left: true);
             var fg = zalrotro.Frame;
             wrist = zalrotro.Offset * (fg * WristDelta * Quaternion.Inverse(fg));
             pose = new Quaternion[Names.Length];

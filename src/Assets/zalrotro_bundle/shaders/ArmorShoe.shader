@@ -1,0 +1,1 @@
+Zalrotro/ArmorShoe
