@@ -10,6 +10,17 @@ using TMPro;
 
 namespace CyvaNix.ModSettings
 {
+    internal static class ModSettings
+    {
+        // Numbers in the plugin's config keep two decimals; the settings panel joins the plugin's object.
+        internal static void Init(BaseUnityPlugin plugin)
+        {
+            ConfigRounding.RoundAll(plugin.Config);
+            if (!Jotunn.Managers.GUIManager.IsHeadless() && !plugin.GetComponent<SettingsPanel>())
+                plugin.gameObject.AddComponent<SettingsPanel>().Plugin = plugin;
+        }
+    }
+
     internal sealed class DragMove : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
     {
         public RectTransform Target;

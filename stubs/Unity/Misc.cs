@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (Unity engine): Animator, Camera, Canvas, colliders, Physics, LayerMask, Debug, GUI, Sprite as plain values. Not the engine; see README.
+// Stand-in for UnityEngine (Unity engine): Animator, Camera, Light, Canvas, colliders, Physics, LayerMask, Debug, GUI, Sprite as plain values. Not the engine; see README.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -135,9 +135,17 @@ namespace UnityEngine
         }
     }
 
+    // A point light (Unity's default type); nothing is lit in the stand-in.
+    public class Light : Behaviour
+    {
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+    }
+
     public class Canvas : Behaviour
     {
         public float scaleFactor { get; set; } = 1f;
+        public int sortingOrder { get; set; }
 
         public Canvas rootCanvas
         {
@@ -285,6 +293,12 @@ namespace UnityEngine
             }
             return mask;
         }
+    }
+
+    // Opening a link is the desktop's business: the stand-in prints it.
+    public static class Application
+    {
+        public static void OpenURL(string url) => System.Console.WriteLine("[Unity] OpenURL " + url);
     }
 
     public static class Debug

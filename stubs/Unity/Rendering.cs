@@ -5,6 +5,28 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
+    // Level-of-detail groups: only the renderer lists the game and the mod rebuild; no level is ever culled here.
+    public struct LOD
+    {
+        public float screenRelativeTransitionHeight;
+        public Renderer[] renderers;
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
+        { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; }
+    }
+
+    public class LODGroup : Component
+    {
+        private LOD[] m_lods = { new LOD(0.01f, Array.Empty<Renderer>()) };
+        public LOD[] GetLODs() => (LOD[])m_lods.Clone();
+        public void SetLODs(LOD[] lods) => m_lods = lods == null ? Array.Empty<LOD>() : (LOD[])lods.Clone();
+    }
+
+    // Immediate drawing: the stand-in renders nothing, so a draw is accepted and dropped.
+    public static class Graphics
+    {
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
+    }
+
     public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4 }
 
     // Arrays held here are replaced, never changed in place, so field-copying clones stay independent.

@@ -76,6 +76,7 @@ namespace TMPro
         protected string m_Text = "";
         private ContentType m_ContentType;
 
+        public TMP_Text textComponent { get; set; }
         public int characterLimit { get; set; }
         public CharacterValidation characterValidation { get; set; }
         public TMP_InputValidator inputValidator { get; set; }

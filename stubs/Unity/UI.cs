@@ -70,6 +70,9 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic { }
 
+    // Lets clicks reach a canvas's graphics (the stand-in's EventSystem raycasts every graphic).
+    public class GraphicRaycaster : MonoBehaviour { }
+
     public class Image : MaskableGraphic
     {
         public enum Type { Simple = 0, Sliced = 1 }

@@ -384,6 +384,7 @@ public class VisEquipment : MonoBehaviour
     public PlayerModel[] m_models = new PlayerModel[0];
     public bool m_isPlayer;
     public bool m_isArmorStand;
+    public LODGroup m_lodGroup;
 
     private ZNetView m_nview;
     private GameObject m_visual;
@@ -732,7 +733,13 @@ public class VisEquipment : MonoBehaviour
             cloth.SerializeData.colliderCollisionConstraint.colliderList = new List<ColliderComponent>(m_clothColliders);
     }
 
-    // The game rebuilds the visual's LOD group here; the stand-in has no LOD groups.
+    // The game puts every renderer under the visual into the first level of its LOD group.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateLodgroup() { }
+    private void UpdateLodgroup()
+    {
+        if (!m_lodGroup) return;
+        LOD[] lods = m_lodGroup.GetLODs();
+        lods[0].renderers = m_visual.GetComponentsInChildren<Renderer>();
+        m_lodGroup.SetLODs(lods);
+    }
 }

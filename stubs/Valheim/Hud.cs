@@ -95,6 +95,10 @@ public class Localization
 	private Dictionary<TMP_Text, string> textMeshStrings = new();
 
 	public void AddWord(string key, string text) => m_translations[key] = text;
+	// The language the player chose (the game keeps it in its settings); words are the host's to add.
+	private string m_language = "English";
+	public string GetSelectedLanguage() => m_language;
+	public void SetLanguage(string language) => m_language = language;
 
 	public string Localize(string text)
 	{
