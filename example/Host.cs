@@ -39,6 +39,7 @@ namespace Example
 
         internal static void Start(string dir)
         {
+            Persistent.Clear(); // a fresh start after FrameLoop.Reset (tests start the host again and again)
             Paths.ConfigPath = Path.Combine(dir, "BepInEx", "config");
             Paths.CachePath = Path.Combine(dir, "BepInEx", "cache");
             SaveSystem.SaveFolder = Path.Combine(dir, "saves");
@@ -438,6 +439,8 @@ namespace Example
             }
             Startup.OnStartGame();
         }
+
+        internal static PlayerProfile Profile(string name) => SaveSystem.GetAllPlayerProfiles().Find(p => p.GetName() == name);
 
         // As Game.SpawnPlayer once the world is loaded: the player from the prefab, the local player, the profile's data.
         internal static Player Spawn(PlayerProfile profile)

@@ -297,6 +297,11 @@ public sealed class ZalrotroArmor : MonoBehaviour {
         GameObject helmet = HelmetItem.Invoke(ve);
         if (helmet && !helmetsHidden) {
             Handle(new List<GameObject> { helmet }, ItemName(HelmetHash.Invoke(ve)), eModel, ref reattach, ve.m_helmet);
+        } else if (helmet) {
+            foreach (Renderer r in helmet.GetComponentsInChildren<Renderer>(true)) {
+                pieces.Add(new Piece { renderer = r, hidden = r.enabled, key = "helmet|" + r.name });
+                r.enabled = false;
+            }
         }
 
         Material bodyMat = ve.m_bodyModel ? ve.m_bodyModel.sharedMaterial : null;

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using BepInEx;
 using BodyReplacer;
+using Example;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -18,39 +18,11 @@ public class ColorPanelTests : IDisposable
     public ColorPanelTests()
     {
         FrameLoop.Reset();
-        Paths.ConfigPath = Directory.CreateTempSubdirectory("colorpanel").FullName;
-        new GameObject("BepInEx").AddComponent<BodyReplacerMod>();
-
-        var db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
-        db.m_items.Add(Item("HairNone"));
-        db.m_items.Add(Item("Hair1"));
-
-        var canvas = new GameObject("GUI", typeof(RectTransform)).AddComponent<Canvas>();
-        var window = Child(canvas.transform, "NewCharacterPanel");
-        window.AddComponent<Image>();
-        window.SetActive(false);
-        var fs = new GameObject("FejdStartup").AddComponent<FejdStartup>();
-        fs.m_characterSelectScreen = Child(canvas.transform, "CharacterSelect");
-        fs.m_selectCharacterPanel = Child(canvas.transform, "SelectCharacter");
-        fs.m_newCharacterPanel = window;
-        fs.m_newCharacterError = Child(window.transform, "Error");
-        fs.m_csNewCharacterName = Child(window.transform, "Name").AddComponent<GUIFramework.GuiInputField>();
-        var prefab = new GameObject("Player");
-        Object.MarkTemplate(prefab);
-        prefab.AddComponent<ZNetView>();
-        prefab.AddComponent<VisEquipment>();
-        prefab.AddComponent<Player>();
-        fs.m_playerPrefab = prefab;
-
-        custom = Child(window.transform, "Customization").AddComponent<PlayerCustomizaton>();
-        custom.m_noHair = db.m_items[0].GetComponent<ItemDrop>();
-        custom.m_hairLevel = Child(custom.transform, "HairLevel").AddComponent<Slider>();
-        custom.m_maleToggle = Child(custom.transform, "Male").AddComponent<Toggle>();
-        custom.m_femaleToggle = Child(custom.transform, "Female").AddComponent<Toggle>();
-        custom.m_selectedHair = Child(custom.transform, "Hair").AddComponent<TextMeshProUGUI>();
-
-        fs.OnCharacterNew();
-        player = fs.GetPreviewPlayer();
+        Host.Start(Directory.CreateTempSubdirectory("colorpanel").FullName);
+        Host.Menu();
+        Host.Startup.OnCharacterNew();
+        custom = Host.Startup.m_newCharacterPanel.GetComponentInChildren<PlayerCustomizaton>(true);
+        player = Host.Startup.GetPreviewPlayer();
         player.SetHair("HairNone");
         Appearance.Set(player, new Appearance { HairHue = 0.3f });
         custom.m_femaleToggle.isOn = true;
@@ -59,21 +31,6 @@ public class ColorPanelTests : IDisposable
     }
 
     public void Dispose() => FrameLoop.Reset();
-
-    static GameObject Child(Transform parent, string name)
-    {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent, false);
-        return go;
-    }
-
-    static GameObject Item(string name)
-    {
-        var go = new GameObject(name);
-        Object.MarkTemplate(go);
-        go.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$" + name;
-        return go;
-    }
 
     T Find<T>(string name) where T : Component
     {

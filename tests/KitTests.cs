@@ -1,8 +1,8 @@
 using System;
 using System.IO;
-using BepInEx;
 using BodyReplacer;
 using CyvaNix.ModSettings;
+using Example;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -18,8 +18,8 @@ public class KitTests : IDisposable
     public KitTests()
     {
         FrameLoop.Reset();
-        Paths.ConfigPath = Directory.CreateTempSubdirectory("kit").FullName;
-        plugin = new GameObject("BepInEx").AddComponent<BodyReplacerMod>();
+        Host.Start(Directory.CreateTempSubdirectory("kit").FullName);
+        plugin = BodyReplacerMod.Instance;
     }
 
     public void Dispose()

@@ -166,6 +166,7 @@ namespace BodyReplacer
 
         private Material[] Own(Material[] materials)
         {
+            materials = (Material[])materials.Clone(); // the hairstyle's own array stays the bundle's
             for (int i = 0; i < materials.Length; i++)
                 if (materials[i]) owned.Add(materials[i] = new Material(materials[i]));
             return materials;

@@ -30,6 +30,9 @@ namespace BodyReplacer
         {
             // If the game destroyed the assets along with the scene, this only forgets them.
             bundle = null;
+            attempted = false;
+            meshes.Clear();
+            textures.Clear();
         }
 
         private static void Load()
