@@ -27,7 +27,8 @@ namespace Example
         private static Matrix4x4[] bindposes;
         private static List<string> boneNames;
 
-        // Positions of the native bones: where the Zalrotro bones they drive rest (tools/MakeData Skeleton), unrotated.
+        // Positions of the native bones: where the Zalrotro bones they drive rest (tools/MakeData Skeleton), unrotated
+        // but Spine, turned a quarter about Y as in the game's skeleton (Skeleton.NativeRest).
         private static readonly (string Name, Vector3[] Joints)[] Fingers =
         {
             ("Thumb", new[] { new Vector3(0.71f, 1.415f, 0.03f), new Vector3(0.74f, 1.41f, 0.05f), new Vector3(0.765f, 1.405f, 0.065f) }),
@@ -88,7 +89,7 @@ namespace Example
             void Bone(string name, string parent, Vector3 at, bool deform = true)
             {
                 Transform t = Child(name, parent == null ? visual : all[parent]).transform;
-                t.position = at;
+                t.SetPositionAndRotation(at, name == "Spine" ? Quaternion.Euler(0f, 90f, 0f) : Quaternion.identity);
                 all[name] = t;
                 if (deform) bones.Add(t);
             }

@@ -165,6 +165,7 @@ public class BodyTests : IDisposable
     // ---- J11: the bow's aim bend. The host's animator does not pose the spine, so each frame starts it at rest.
 
     static Transform Spine(Player p) => p.transform.Find("Visual/Armature/Hips/Spine");
+    static readonly Quaternion Rest = Quaternion.Euler(0f, 90f, 0f); // the game's Spine rest, a quarter turn about Y
 
     static Player DrawBow(Quaternion aim, int frames)
     {
@@ -174,7 +175,7 @@ public class BodyTests : IDisposable
         astrid.m_attackDrawTime = 1f;
         for (int i = 0; i < frames; i++)
         {
-            Spine(astrid).localRotation = Quaternion.identity;
+            Spine(astrid).localRotation = Rest;
             Step();
         }
         return astrid;
@@ -191,6 +192,8 @@ public class BodyTests : IDisposable
         var binding = Array.Find(BodyReplacerMod.FemaleProfile.Rig.bindings, b => b.sourceName == "Spine");
         Transform body = astrid.GetComponent<ZalrotroVisual>().Visual.transform.Find(binding.targetPath);
         Assert.True(Angle(Spine(astrid).rotation * binding.rotationOffset, body.rotation) < 0.01f);
+        for (Transform t = body; t.name != "neck_01"; t = t.GetChild(0)) // spine_01..05 face the aim, not sideways
+            Assert.True(Vector3.Angle(t.forward, astrid.m_eye.forward) < 3f, t.name);
     }
 
     [Fact]
@@ -198,12 +201,12 @@ public class BodyTests : IDisposable
     {
         Quaternion target = Quaternion.Euler(0f, 120f, -20f);
         Player astrid = DrawBow(Quaternion.Euler(-20f, 30f, 0f), 1);
-        float share = 1f - Angle(target, Spine(astrid).rotation) / Angle(target, Quaternion.identity);
+        float share = 1f - Angle(target, Spine(astrid).rotation) / Angle(target, Rest);
         Assert.InRange(share, 8f / 60f - 0.01f, 8f / 60f + 0.01f); // BlendSpeed 8 per second, one 1/60 s frame
-        for (int i = 0; i < 10; i++) { Spine(astrid).localRotation = Quaternion.identity; Step(); }
+        for (int i = 0; i < 10; i++) { Spine(astrid).localRotation = Rest; Step(); }
         astrid.m_attackDrawTime = 0f;
-        for (int i = 0; i < 10; i++) { Spine(astrid).localRotation = Quaternion.identity; Step(); }
-        Assert.Equal(Quaternion.identity, Spine(astrid).localRotation);
+        for (int i = 0; i < 10; i++) { Spine(astrid).localRotation = Rest; Step(); }
+        Assert.True(Angle(Rest, Spine(astrid).localRotation) < 0.01f);
     }
 
     [Theory]
@@ -218,7 +221,7 @@ public class BodyTests : IDisposable
         try
         {
             Player astrid = DrawBow(Quaternion.Euler(-20f, 30f, 0f), 10);
-            Assert.Equal(Quaternion.identity, Spine(astrid).localRotation);
+            Assert.True(Angle(Rest, Spine(astrid).localRotation) < 0.01f);
         }
         finally
         {

@@ -18,7 +18,7 @@ namespace UnityEngine
         internal virtual void SetLocalPosition(Vector3 v) => m_localPosition = v;
 
         public Vector3 localPosition { get => GetLocalPosition(); set => SetLocalPosition(value); }
-        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
+        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = Quaternion.Normalized(value); } // as Unity, kept unit
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
@@ -43,7 +43,7 @@ namespace UnityEngine
         public Quaternion rotation
         {
             get => m_parent == null ? m_localRotation : m_parent.rotation * m_localRotation;
-            set => m_localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
+            set => m_localRotation = Quaternion.Normalized(m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value);
         }
 
         public Vector3 lossyScale

@@ -161,9 +161,8 @@ internal static partial class Program
             {
                 w.Write(native);
                 w.Write(s[target].Path);
-                // The native rest pose is unrotated, so each offset is the Zalrotro bone's own rest rotation:
-                // identity everywhere but the head.
-                Bin.Quat(w, s[target].Rotation);
+                // The offset takes the native bone's rest rotation to the Zalrotro bone's: identity but the head and Spine.
+                Bin.Quat(w, Skeleton.NativeRest(native).Inverse * s[target].Rotation);
             }
             w.Write(s["head"].Path);
             w.Write(1f);

@@ -132,7 +132,7 @@ internal static partial class Program
     }
 
     // autofit_female, version 3 (ArmorAutoFit.Data). Fit space is the body's bind space; the native skeleton is
-    // taken to rest unrotated where the bones it is bound to rest (so the native body's items line up with it).
+    // taken to rest where the bones it is bound to rest (so the native body's items line up with it), unrotated but Spine.
     private static void AutoFit(Skeleton s, MeshData body)
     {
         string[] all = AllBones(s);
@@ -153,7 +153,7 @@ internal static partial class Program
                 w.Write(native);
                 w.Write(AutoFitRegion(native));
                 w.Write(s.Index(target));
-                Bin.Mc(w, M4.TR(s[target].Position, Q.Identity));
+                Bin.Mc(w, M4.TR(s[target].Position, Skeleton.NativeRest(native)));
             }
             // The native body's surface: the target body a centimetre thinner, displaced back out to it.
             w.Write(body.Count);

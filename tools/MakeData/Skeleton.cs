@@ -140,6 +140,10 @@ internal sealed class Skeleton
         return list;
     }
 
+    // The native bones rest unrotated in model space but for Spine, which (as in the game's skeleton) is turned a
+    // quarter about Y, its local Z the character's side axis (BowAimBend puts the pitch there).
+    public static Q NativeRest(string native) => native == "Spine" ? Q.Axis(new V3(0, 1, 0), 90f) : Q.Identity;
+
     // Every bone of the native player skeleton (spec "Skeletons"), with the Zalrotro bone it maps to.
     public static List<(string native, string target)> NativeBones(string jaw)
     {
