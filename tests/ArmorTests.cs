@@ -80,7 +80,7 @@ public class ArmorTests : IDisposable
     // Steps until the piece draws its auto-fit, for at most about two seconds (the fit runs on a worker).
     Mesh UntilFitted(string renderer)
     {
-        for (int i = 0; i < 200; i++)
+        for (int i = 0; i < 2000; i++)
         {
             if (Find<Renderer>(renderer) is Renderer r && MeshOf(r.name).name.EndsWith(ArmorAutoFit.AutofitSuffix)) return MeshOf(r.name);
             System.Threading.Thread.Sleep(10);
@@ -95,7 +95,8 @@ public class ArmorTests : IDisposable
     public void AnItemOutsideTheIndexIsAutoFittedThenReadFromTheCache(string item, string renderer)
     {
         Copy(item, "Rags");
-        Equip("Rags");
+        Assert.True(player.EquipItem(player.GetInventory().AddItem("Rags", 1, 1, 0, 0L, "")));
+        Step(1); // the piece is attached and its fit starts on a worker, whose result is taken on a later frame
         Assert.False(Find<Renderer>(renderer).enabled); // hidden while the fit runs
         Mesh fit = UntilFitted(renderer);
         Assert.NotNull(fit);

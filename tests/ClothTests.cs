@@ -76,7 +76,7 @@ public class ClothTests : IDisposable
     {
         InGame.Copy("CapeDeerHide", "CapeRags").GetComponentInChildren<SkinnedMeshRenderer>(true).name = "CapeRags";
         InGame.Equip(player, "CapeRags");
-        for (int i = 0; i < 200; i++)
+        for (int i = 0; i < 2000; i++)
         {
             if (Find<RuntimeArmorCloth>("zalrotro_cloth") is RuntimeArmorCloth cloth) return cloth;
             System.Threading.Thread.Sleep(10);

@@ -26,6 +26,7 @@ public class StyleForkTests : IDisposable
     public void Dispose()
     {
         Console.Visible = Menu.Visible = TextInput.Visible = InventoryGui.Visible = Minimap.Open = false;
+        MainConfig.maleZalrotro.Value = true;
         FrameLoop.Reset();
     }
 
@@ -152,6 +153,20 @@ public class StyleForkTests : IDisposable
 
         Assert.False(StyleFork.Visible);
         Assert.Null(StyleFork.current);
+    }
+
+    [Fact]
+    public void ApplyKeepsADarkHairOnTheGamesBody()
+    {
+        MainConfig.maleZalrotro.Value = false; // Bjorn keeps the game's body: the window's sliders set his hair
+        player.SetHairColor(new Vector3(0.1f, 0.1f, 0.1f)); // the hair level slider at its lowest
+        Step();
+        Key(KeyCode.F8);
+        Step(); // the window's sliders drive the hair of a body without a profile
+        StyleFork.current.fork.m_apply.onClick.Invoke();
+        Step();
+
+        Assert.Equal(0.1f, player.GetHairColor().x, 3);
     }
 
     [Fact]

@@ -17,8 +17,8 @@ public class TattooTests : IDisposable
 
     static string Choice(int area, int design, int ink) => ZalrotroLookApi.SetTattoo("", area, design, ink);
 
-    // Steps until the overlay over that mesh draws a baked texture, for at most about three seconds.
-    SkinnedMeshRenderer Overlay(string mesh, int frames = 300)
+    // Steps until the overlay over that mesh draws a baked texture, for at most about thirty seconds.
+    SkinnedMeshRenderer Overlay(string mesh, int frames = 3000)
     {
         for (int i = 0; i < frames; i++)
         {

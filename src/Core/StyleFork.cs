@@ -151,7 +151,7 @@ internal sealed class StyleFork : MonoBehaviour
             var level = 0f;
             for (var t = 0f; t < 1f; t += .02f)
             {
-                for (var l = c.m_hairMinLevel; l < c.m_hairMaxLevel; l += .02f)
+                for (var l = 0f; l < 1f; l += .02f)
                 {
                     var value = Utils.ColorToVec3(Color.Lerp(c.m_hairColor0, c.m_hairColor1, t) * Mathf.Lerp(c.m_hairMinLevel, c.m_hairMaxLevel, l));
                     var distance = Mathf.Abs(value.x - hairNow.x) + Mathf.Abs(value.y - hairNow.y) + Mathf.Abs(value.z - hairNow.z);

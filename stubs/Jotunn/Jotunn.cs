@@ -12,10 +12,8 @@ namespace Jotunn
     public static class Logger
     {
         private static readonly ManualLogSource Source = new ManualLogSource("Jotunn");
-        public static void LogDebug(object data) => Source.LogDebug(data);
         public static void LogInfo(object data) => Source.LogInfo(data);
         public static void LogWarning(object data) => Source.LogWarning(data);
-        public static void LogError(object data) => Source.LogError(data);
     }
 }
 
@@ -48,8 +46,6 @@ namespace Jotunn.Extensions
             else Synced.Remove(entry);
             return entry;
         }
-
-        public static bool IsSynced(ConfigEntryBase entry) => entry != null && Synced.Contains(entry);
     }
 }
 

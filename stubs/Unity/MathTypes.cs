@@ -125,7 +125,6 @@ namespace UnityEngine
     public static class Random
     {
         private static readonly System.Random rng = new System.Random();
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)rng.NextDouble() * (maxInclusive - minInclusive);
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive > minInclusive ? rng.Next(minInclusive, maxExclusive) : minInclusive;
     }
 

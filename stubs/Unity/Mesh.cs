@@ -61,9 +61,6 @@ namespace UnityEngine
         public void SetUVs(int channel, Vector2[] uvs) => SetUV(channel, uvs == null ? null : Array.ConvertAll(uvs, v => new Vector4(v.x, v.y, 0, 0)), 2);
         public void SetUVs(int channel, Vector3[] uvs) => SetUV(channel, uvs == null ? null : Array.ConvertAll(uvs, v => new Vector4(v.x, v.y, v.z, 0)), 3);
         public void SetUVs(int channel, Vector4[] uvs) => SetUV(channel, In(uvs), 4);
-        public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs?.ToArray());
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUVs(channel, uvs?.ToArray());
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUVs(channel, uvs?.ToArray());
 
         // --- index data ---
         public int subMeshCount
@@ -94,8 +91,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
-            => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
             => SetIndices(triangles?.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
 
@@ -377,7 +372,6 @@ namespace Unity.Collections
         private T[] m_items;
         internal NativeArray(T[] items) { m_items = items; }
         public int Length => m_items?.Length ?? 0;
-        public T this[int index] { get => m_items[index]; set => m_items[index] = value; }
         public void CopyTo(T[] array)
         {
             if (array.Length != Length) throw new ArgumentException("source and destination length must be the same");

@@ -12,7 +12,6 @@ namespace UnityEngine
     {
         public string name { get; set; } = "";
         public AnimatorControllerParameterType type { get; set; }
-        public int nameHash => Animator.StringToHash(name);
     }
 
     public struct AnimatorStateInfo
@@ -45,10 +44,7 @@ namespace UnityEngine
         public AnimatorUpdateMode updateMode { get; set; }
         public bool isInitialized => isActiveAndEnabled;
 
-        public void SetBool(string name, bool value) => Bools[StringToHash(name)] = value;
         public void SetBool(int id, bool value) => Bools[id] = value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public bool GetBool(int id) => Bools.TryGetValue(id, out bool b) && b;
         public void SetTrigger(string name) => Triggers.Add(name);
         public void ResetTrigger(string name) => Triggers.Remove(name);
 
@@ -267,11 +263,6 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        private int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
         // Unity's built-in layers and Valheim's named ones.
         private static readonly string[] s_layers =
         {
@@ -303,7 +294,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine("[Unity] " + message);
         public static void LogWarning(object message) => System.Console.WriteLine("[Unity warning] " + message);
         public static void LogError(object message) => System.Console.Error.WriteLine("[Unity error] " + message);
     }

@@ -146,8 +146,6 @@ namespace UnityEngine
             => (T)Cloner.Instantiate(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Cloner.Instantiate(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)Cloner.Instantiate(original, parent, false, position, rotation);
     }
 
     public sealed class GameObject : Object
@@ -349,7 +347,6 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => m_go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>(includeInactive);

@@ -175,7 +175,6 @@ namespace UnityEngine
                 return id;
             }
         }
-        internal static string IDToName(int id) { lock (s_ids) return id > 0 && id <= s_names.Count ? s_names[id - 1] : null; }
     }
 
     // Property store keyed by Shader.PropertyToID; a property "exists" once it has been set.

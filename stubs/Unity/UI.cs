@@ -18,17 +18,9 @@ namespace UnityEngine.UI
         private readonly List<UIVertex> vertices = new List<UIVertex>();
         private readonly List<int> indices = new List<int>();
         public int currentVertCount => vertices.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { vertices.Clear(); indices.Clear(); }
         public void AddVert(UIVertex v) => vertices.Add(v);
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = vertices[i];
-        // The triangles as a list of vertices, three per triangle.
-        public void GetUIVertexStream(List<UIVertex> stream)
-        {
-            stream.Clear();
-            foreach (int i in indices) stream.Add(vertices[i]);
-        }
     }
 
     public abstract class Graphic : MonoBehaviour
@@ -43,14 +35,6 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
 
         public Rect GetPixelAdjustedRect() => rectTransform ? rectTransform.rect : default;
-
-        // Stand-in only: what Unity's canvas rebuild does for this graphic, run on demand; returns the built geometry.
-        public VertexHelper RebuildMesh()
-        {
-            var vh = new VertexHelper();
-            OnPopulateMesh(vh);
-            return vh;
-        }
 
         // Unity's default: one quad over the rect in the graphic's colour.
         protected virtual void OnPopulateMesh(VertexHelper vh)
@@ -163,8 +147,6 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        protected string m_Text = "";
-        public string text { get => m_Text; set => m_Text = value ?? ""; }
         public bool isFocused => Focused;
     }
 }

@@ -76,13 +76,6 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(i => i.m_equipped);
 
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        if (item == null || m_inventory.Contains(item)) return false;
-        m_inventory.Add(item);
-        return true;
-    }
-
     // A copy of the ObjectDB prefab's item; null when ObjectDB has no such prefab.
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false)
     {
