@@ -24,8 +24,8 @@ namespace CyvaNix.ModSettings
         internal BaseUnityPlugin Plugin;
 
         private static readonly HashSet<string> Folded = new HashSet<string>();
-        private static readonly KeyCode[] Modifiers = new[] { "LeftShift", "RightShift", "LeftControl", "RightControl", "LeftAlt", "RightAlt" }
-            .Select(n => Enum.TryParse(n, out KeyCode k) ? k : KeyCode.None).Where(k => k != KeyCode.None).ToArray();
+        private static readonly KeyCode[] Modifiers =
+            { KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftAlt, KeyCode.RightAlt };
         private static Vector2 s_position;
 
         private RectTransform canvas;

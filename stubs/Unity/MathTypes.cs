@@ -148,7 +148,7 @@ namespace UnityEngine
         None = 0, Return = 13, Escape = 27, Minus = 45, Equals = 61, LeftBracket = 91, RightBracket = 93, Delete = 127,
         KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271, UpArrow = 273, DownArrow = 274, RightArrow = 275,
         LeftArrow = 276, Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281, F8 = 289, F10 = 291,
-        LeftShift = 304, LeftControl = 306,
+        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
     }
 
     public enum TextAnchor { UpperLeft = 0 }
