@@ -145,6 +145,7 @@ namespace Example
             ve.m_leftHand = all["LeftHand_Attach"];
             ve.m_rightHand = all["RightHand_Attach"];
             ve.m_helmet = all["Head"];
+            ve.m_lodGroup = root.AddComponent<LODGroup>();
             ve.m_models = new[]
             {
                 new VisEquipment.PlayerModel { m_mesh = body.sharedMesh, m_baseMaterial = Mat("PlayerMale", new Color(0.8f, 0.6f, 0.5f)) },
@@ -362,30 +363,9 @@ namespace Example
             Text("Text", error, "Name taken or too short");
             RectTransform custom = Ui("Customization", create, typeof(Image));
             Toggle male = Control<Toggle>("MaleToggle", custom, "Male"), female = Control<Toggle>("FemaleToggle", custom, "Female");
-            Slider hue = Control<Slider>("SkinHue", custom, "Skin"), level = Control<Slider>("HairLevel", custom, "Hair level"),
-                tone = Control<Slider>("HairTone", custom, "Hair tone");
-            hue.value = 0.5f;
-            level.value = 1f;
-            tone.value = 0.5f;
-            TMP_Text hair = Text("SelectedHair", custom, ""), beard = Text("SelectedBeard", custom, "");
-            PlayerCustomizaton pc = custom.gameObject.AddComponent<PlayerCustomizaton>();
+            PlayerCustomizaton pc = Customization(custom.gameObject, custom);
             pc.m_maleToggle = male;
             pc.m_femaleToggle = female;
-            pc.m_skinHue = hue;
-            pc.m_hairLevel = level;
-            pc.m_hairTone = tone;
-            pc.m_selectedHair = hair;
-            pc.m_selectedBeard = beard;
-            pc.m_skinColor0 = new Color(1f, 0.85f, 0.75f);
-            pc.m_skinColor1 = new Color(0.45f, 0.3f, 0.22f);
-            pc.m_hairColor0 = new Color(1f, 0.9f, 0.6f);
-            pc.m_hairColor1 = new Color(0.35f, 0.2f, 0.1f);
-            pc.m_noHair = ObjectDB.instance.GetItemPrefab("HairNone").GetComponent<ItemDrop>();
-            pc.m_noBeard = ObjectDB.instance.GetItemPrefab("BeardNone").GetComponent<ItemDrop>();
-            Btn("HairLeft", custom, "<").onClick.AddListener(pc.OnHairLeft);
-            Btn("HairRight", custom, ">").onClick.AddListener(pc.OnHairRight);
-            Btn("BeardLeft", custom, "<").onClick.AddListener(pc.OnBeardLeft);
-            Btn("BeardRight", custom, ">").onClick.AddListener(pc.OnBeardRight);
 
             RectTransform removeDialog = Ui("RemoveCharacter", screen, typeof(Image));
             Text("Topic", removeDialog, "Remove character?");
@@ -420,6 +400,47 @@ namespace Example
             screen.gameObject.SetActive(false);
         }
 
+        // The look controls of the creator and the barber: sliders, the hair and beard names with their arrows.
+        private static PlayerCustomizaton Customization(GameObject on, Transform controls)
+        {
+            Slider hue = Control<Slider>("SkinHue", controls, "Skin"), level = Control<Slider>("HairLevel", controls, "Hair level"),
+                tone = Control<Slider>("HairTone", controls, "Hair tone");
+            hue.value = 0.5f;
+            level.value = 1f;
+            tone.value = 0.5f;
+            PlayerCustomizaton pc = on.AddComponent<PlayerCustomizaton>();
+            pc.m_skinHue = hue;
+            pc.m_hairLevel = level;
+            pc.m_hairTone = tone;
+            pc.m_selectedHair = Text("SelectedHair", controls, "");
+            pc.m_selectedBeard = Text("SelectedBeard", controls, "");
+            pc.m_skinColor0 = new Color(1f, 0.85f, 0.75f);
+            pc.m_skinColor1 = new Color(0.45f, 0.3f, 0.22f);
+            pc.m_hairColor0 = new Color(1f, 0.9f, 0.6f);
+            pc.m_hairColor1 = new Color(0.35f, 0.2f, 0.1f);
+            pc.m_noHair = ObjectDB.instance.GetItemPrefab("HairNone").GetComponent<ItemDrop>();
+            pc.m_noBeard = ObjectDB.instance.GetItemPrefab("BeardNone").GetComponent<ItemDrop>();
+            Btn("HairLeft", controls, "<").onClick.AddListener(pc.OnHairLeft);
+            Btn("HairRight", controls, ">").onClick.AddListener(pc.OnHairRight);
+            Btn("BeardLeft", controls, "<").onClick.AddListener(pc.OnBeardLeft);
+            Btn("BeardRight", controls, ">").onClick.AddListener(pc.OnBeardRight);
+            return pc;
+        }
+
+        // The game's Hud in game: the pause menu and the barber's window, hidden until the barber station is used.
+        private static void BuildHud()
+        {
+            RectTransform hud = Ui("Hud", null, typeof(Canvas), typeof(Menu));
+            hud.sizeDelta = new Vector2(1920f, 1080f);
+            RectTransform gui = Ui("BarberGui", hud), root = Ui("Root", gui, typeof(Image));
+            PlayerCustomizaton barber = Customization(gui.gameObject, root);
+            barber.m_barberGui = gui.gameObject;
+            barber.m_rootPanel = root.gameObject;
+            barber.m_apply = Btn("Apply", root, "Apply");
+            barber.m_cancel = Btn("Cancel", root, "Cancel");
+            root.gameObject.SetActive(false);
+        }
+
         // Loading another scene: every root object but the kept ones goes.
         private static void Unload()
         {
@@ -448,9 +469,21 @@ namespace Example
         {
             Unload();
             new GameObject("_GameMain").AddComponent<Game>().m_playerPrefab = PlayerPrefab;
+            BuildHud();
             Player player = Object.Instantiate(PlayerPrefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
             Player.m_localPlayer = player;
             profile.LoadPlayerData(player);
+            return player;
+        }
+
+        // Another client's player coming in: its own client loads the character and its plugin writes the network
+        // record (Appearance.Mirror as owner); here it is not owned and carries nothing but that record.
+        internal static Player Remote(PlayerProfile profile, Vector3 at)
+        {
+            Player player = Object.Instantiate(PlayerPrefab, at, Quaternion.identity).GetComponent<Player>();
+            profile.LoadPlayerData(player);
+            player.GetComponent<ZNetView>().GetZDO().Owned = false;
+            player.m_customData.Clear();
             return player;
         }
     }

@@ -56,6 +56,8 @@ namespace Example
 
         private static void Say(string text) => System.Console.WriteLine("  " + text);
 
+        private static Player Me => Player.m_localPlayer ? Player.m_localPlayer : throw new InvalidOperationException("no player in game (start a character)");
+
         private static FejdStartup Fs => Host.Startup ? Host.Startup : throw new InvalidOperationException("not in the start scene (use menu)");
 
         private static bool Run(string line)
@@ -88,9 +90,9 @@ namespace Example
                         || b.GetComponentInChildren<TMP_Text>(true)?.text == "Edit")?.gameObject ?? throw new InvalidOperationException("no Edit button shown"));
                     break;
                 case "start": Start(); break;
-                case "key":
+                case "key": // pressed in one frame; the next shows what it opened
                     ZInput.Down.Add(Enum.Parse<KeyCode>(rest, true));
-                    Step(1);
+                    Step(2);
                     break;
                 case "click": Click(Find(rest)); break;
                 case "dropdown":
@@ -101,6 +103,37 @@ namespace Example
                     break;
                 case "drag":
                     Drag(Find(Words(rest, 2, out string[] d)), float.Parse(d[0]), float.Parse(d[1]));
+                    break;
+                case "slider": // as a player's drag: only a shown, interactable slider
+                    Slider slider = Find(Words(rest, 1, out string[] to)).GetComponent<Slider>() ?? throw new InvalidOperationException("not a slider");
+                    if (!slider.gameObject.activeInHierarchy || !slider.interactable) throw new InvalidOperationException(slider.name + " is not shown");
+                    slider.value = float.Parse(to[0]);
+                    Say($"{slider.name} = {slider.value:0.###}");
+                    Step(1);
+                    break;
+                case "barber": // the player uses the barber station
+                    if (!PlayerCustomizaton.m_barberInstance) throw new InvalidOperationException("no barber (start a character)");
+                    PlayerCustomizaton.m_barberInstance.m_rootPanel.SetActive(true);
+                    Step(1);
+                    break;
+                case "attack": // the attack held: a bow draws
+                case "release": // let go: the shot
+                    if (w[0] == "release") Say($"shot at a draw of {Me.GetAttackDrawPercentage():P0}");
+                    Me.m_attackHold = w[0] == "attack";
+                    Step(1);
+                    break;
+                case "aim": // the look direction: pitch and yaw in degrees
+                    Me.m_eye.rotation = Quaternion.Euler(float.Parse(w[1]), float.Parse(w[2]), 0f);
+                    Step(1);
+                    break;
+                case "language":
+                    Localization.instance.SetLanguage(rest);
+                    Step(1);
+                    break;
+                case "remote":
+                    Host.Remote(Host.Profile(rest) ?? throw new ArgumentException("no character " + rest), Me.transform.position + new Vector3(2f, 0f, 0f));
+                    Step(1);
+                    Say(rest + " joins as another client's player");
                     break;
                 case "equip":
                 case "unequip": Equip(rest, w[0] == "equip"); break;
@@ -221,7 +254,7 @@ namespace Example
 
         private static void Equip(string item, bool on)
         {
-            Player player = Player.m_localPlayer ? Player.m_localPlayer : throw new InvalidOperationException("no player in game (start a character)");
+            Player player = Me;
             ItemDrop.ItemData data = player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab && i.m_dropPrefab.name == item);
             if (on)
             {

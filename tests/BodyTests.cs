@@ -11,7 +11,7 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 // The body in game (J1) and the bow's spine bend (J11), through the host: the plugin started as BepInEx does,
-// a saved character spawned, items equipped from the inventory, the bow drawn through Humanoid's draw time.
+// a saved character spawned, items equipped from the inventory, the bow drawn by holding the attack.
 public class BodyTests : IDisposable
 {
     public BodyTests()
@@ -35,18 +35,22 @@ public class BodyTests : IDisposable
         return player;
     }
 
-    // Another character standing at a place, built from the player prefab (a remote player unless made a creature).
-    static T Other<T>(Vector3 at, int model) where T : Humanoid
+    // A creature standing at a place, built from the player prefab.
+    static Humanoid Creature(Vector3 at, int model)
     {
         GameObject go = Object.Instantiate(Host.PlayerPrefab, at, Quaternion.identity);
-        if (typeof(T) != typeof(Player))
-        {
-            Object.DestroyImmediate(go.GetComponent<Player>());
-            go.AddComponent<T>();
-        }
-        go.GetComponent<VisEquipment>().SetModel(model);
+        Object.DestroyImmediate(go.GetComponent<Player>());
+        go.AddComponent<Humanoid>().GetComponent<VisEquipment>().SetModel(model);
         Step();
-        return go.GetComponent<T>();
+        return go.GetComponent<Humanoid>();
+    }
+
+    // Bjorn coming in as another client's player.
+    static Player Remote(Vector3 at)
+    {
+        Player remote = Host.Remote(Host.Profile("Bjorn"), at);
+        Step();
+        return remote;
     }
 
     static bool Shown(Humanoid c) => c.GetComponent<ZalrotroVisual>() is { Active: true } v && v.Visual.activeSelf
@@ -94,7 +98,7 @@ public class BodyTests : IDisposable
     public void CreatureIsReplacedOnlyWithCreaturesAsZalrotro()
     {
         Spawn("Astrid");
-        Humanoid creature = Other<Humanoid>(new Vector3(3f, 0f, 0f), 1);
+        Humanoid creature = Creature(new Vector3(3f, 0f, 0f), 1);
         Assert.Null(creature.GetComponent<ZalrotroVisual>());
         MainConfig.creaturesAsZalrotro.Value = true;
         Step();
@@ -111,7 +115,7 @@ public class BodyTests : IDisposable
         Spawn("Astrid");
         Step();
         Vector3 camera = Camera.main.transform.position;
-        Player remote = Other<Player>(camera - new Vector3(0f, 0.9f, 0f), 0);
+        Player remote = Remote(camera - new Vector3(0f, 0.9f, 0f));
         var body = remote.GetComponent<ZalrotroVisual>().Visual.GetComponentInChildren<SkinnedMeshRenderer>();
         Step();
         Assert.True(body.forceRenderingOff);
@@ -140,7 +144,6 @@ public class BodyTests : IDisposable
     {
         Player astrid = Spawn("Astrid");
         var ve = astrid.GetComponent<VisEquipment>();
-        ve.m_lodGroup = astrid.gameObject.AddComponent<LODGroup>();
         astrid.EquipItem(astrid.GetInventory().AddItem("SwordIron", 1, 1, 0, 0L, ""));
         Step();
         Renderer[] lod = ve.m_lodGroup.GetLODs()[0].renderers;
@@ -152,7 +155,7 @@ public class BodyTests : IDisposable
     public void PluginDestroyedGivesEveryCharacterItsNativeBody()
     {
         Player astrid = Spawn("Astrid");
-        Player other = Other<Player>(new Vector3(3f, 0f, 0f), 0);
+        Player other = Remote(new Vector3(3f, 0f, 0f));
         Object.DestroyImmediate(Object.FindObjectsByType<BodyReplacerMod>(FindObjectsSortMode.None)[0]);
         foreach (Player p in new[] { astrid, other })
         {
@@ -172,7 +175,7 @@ public class BodyTests : IDisposable
         Player astrid = Spawn("Astrid");
         astrid.EquipItem(astrid.GetInventory().AddItem("Bow", 1, 1, 0, 0L, ""));
         astrid.m_eye.rotation = aim;
-        astrid.m_attackDrawTime = 1f;
+        astrid.m_attackHold = true;
         for (int i = 0; i < frames; i++)
         {
             Spine(astrid).localRotation = Rest;
@@ -204,7 +207,7 @@ public class BodyTests : IDisposable
         float share = 1f - Angle(target, Spine(astrid).rotation) / Angle(target, Rest);
         Assert.InRange(share, 8f / 60f - 0.01f, 8f / 60f + 0.01f); // BlendSpeed 8 per second, one 1/60 s frame
         for (int i = 0; i < 10; i++) { Spine(astrid).localRotation = Rest; Step(); }
-        astrid.m_attackDrawTime = 0f;
+        astrid.m_attackHold = false;
         for (int i = 0; i < 10; i++) { Spine(astrid).localRotation = Rest; Step(); }
         Assert.True(Angle(Rest, Spine(astrid).localRotation) < 0.01f);
     }

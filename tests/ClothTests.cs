@@ -106,10 +106,10 @@ public class ClothTests : IDisposable
         RuntimeArmorCloth cloth = RagsCape();
         float damping = cloth.SerializeData.damping.value;
         InGame.Equip(player, "Bow");
-        player.m_attackDrawTime = 0.5f;
+        player.m_attackHold = true;
         InGame.Step(1);
         Assert.True(cloth.SerializeData.damping.value >= 0.9f);
-        player.m_attackDrawTime = 0f;
+        player.m_attackHold = false;
         InGame.Step(1);
         Assert.Equal(damping, cloth.SerializeData.damping.value);
     }

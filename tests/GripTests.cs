@@ -75,11 +75,12 @@ public class GripTests : IDisposable
         Equip("Bow");
         FrameLoop.Step();
         Quaternion[] rest = GripData.Left.Names.Select(n => Bone(n).localRotation).ToArray();
-        astrid.m_attackDrawTime = 1f;
+        astrid.m_attackHold = true;
+        astrid.m_attackDrawTime = 1f; // held for a second: the full draw
         FrameLoop.Step();
         for (int i = 0; i < GripData.Bones; i++)
             Assert.True(Near(GripData.Left.BowPose[i], Bone(GripData.Left.Names[i]).localRotation), GripData.Left.Names[i]);
-        astrid.m_attackDrawTime = 0f;
+        astrid.m_attackHold = false;
         FrameLoop.Step();
         Assert.Equal(rest, GripData.Left.Names.Select(n => Bone(n).localRotation).ToArray());
     }

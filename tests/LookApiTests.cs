@@ -62,17 +62,14 @@ public class LookApiTests : IDisposable
     {
         player.m_customData[Appearance.Key] = RedEyes;
         player.m_customData[Appearance.HideIrisKey] = "1";
-        player.EquipItem(player.GetInventory().AddItem("ArmorLeatherChest", 1, 1, 0, 0L, "")); // SetupVisEquipment
+        PlayerProfile astrid = Host.Profile("Astrid");
+        astrid.SavePlayerData(player);
 
-        Player remote = Object.Instantiate(Host.PlayerPrefab).GetComponent<Player>();
-        ZDO record = Zdo(remote.gameObject);
-        record.Owned = false;
-        foreach (string key in new[] { Appearance.Key, Appearance.HideIrisKey })
-            record.Set(key.GetStableHashCode(), Shared(player.gameObject, key));
-        remote.SetPlayerModel(1);
+        Player remote = Host.Remote(astrid, Vector3.zero); // Astrid in another client's game, as it sees her
         Step();
         Step();
 
+        Assert.Empty(remote.m_customData);
         Assert.Equal(Appearance.Parse(RedEyes).Eye, Eyes(remote).GetColor("_Color"));
         Assert.Equal(0f, Eyes(remote).GetFloat("_IrisSize"));
     }

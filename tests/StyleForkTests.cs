@@ -1,14 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
 using BodyReplacer;
 using Example;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using Object = UnityEngine.Object;
 
-// J8, the style screen: in game with Bjorn (male, Hair1, Beard1), the style key opens a copy of the barber.
-// The host has no barber in game; Barber() builds the plain one the game's Hud holds.
+// J8, the style screen: in game with Bjorn (male, Hair1, Beard1), the style key opens a copy of the game's barber.
 public class StyleForkTests : IDisposable
 {
     readonly Player player;
@@ -19,8 +19,8 @@ public class StyleForkTests : IDisposable
         FrameLoop.Reset();
         Host.Start(Directory.CreateTempSubdirectory("style").FullName);
         player = Host.Spawn(SaveSystem.GetAllPlayerProfiles().Find(p => p.GetName() == "Bjorn"));
-        barber = Barber();
         Step();
+        barber = PlayerCustomizaton.m_barberInstance;
     }
 
     public void Dispose()
@@ -42,32 +42,9 @@ public class StyleForkTests : IDisposable
         Step();
     }
 
-    static T Ui<T>(string name, Transform parent) where T : Component
-    {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent, false);
-        return go.AddComponent<T>();
-    }
-
-    // The game's barber window: the customization with its root panel, Apply, Cancel, names and sliders.
-    static PlayerCustomizaton Barber()
-    {
-        var canvas = new GameObject("Hud", typeof(RectTransform)).AddComponent<Canvas>();
-        var pc = Ui<PlayerCustomizaton>("BarberGui", canvas.transform);
-        pc.m_barberGui = pc.gameObject;
-        pc.m_rootPanel = Ui<Image>("Root", pc.transform).gameObject;
-        pc.m_apply = Ui<Button>("Apply", pc.m_rootPanel.transform);
-        pc.m_cancel = Ui<Button>("Cancel", pc.m_rootPanel.transform);
-        pc.m_selectedHair = Ui<TextMeshProUGUI>("Hair", pc.m_rootPanel.transform);
-        pc.m_selectedBeard = Ui<TextMeshProUGUI>("Beard", pc.m_rootPanel.transform);
-        pc.m_hairTone = Ui<Slider>("HairTone", pc.m_rootPanel.transform);
-        pc.m_hairLevel = Ui<Slider>("HairLevel", pc.m_rootPanel.transform);
-        pc.m_skinHue = Ui<Slider>("SkinHue", pc.m_rootPanel.transform);
-        pc.m_noHair = ObjectDB.instance.GetItemPrefab("HairNone").GetComponent<ItemDrop>();
-        pc.m_noBeard = ObjectDB.instance.GetItemPrefab("BeardNone").GetComponent<ItemDrop>();
-        pc.m_rootPanel.SetActive(false);
-        return pc;
-    }
+    // The mod's panels shown beside the window.
+    static int PanelsShown() => Object.FindObjectsByType<Image>(FindObjectsSortMode.None)
+        .Count(i => i.name is "Zalrotro Appearance" or "Zalrotro Armor" or "Zalrotro Tattoos");
 
     string Look() => $"{player.GetPlayerModel()} {player.GetHair()} {player.GetBeard()} {player.GetHairColor()} {Skin()}";
 
@@ -111,12 +88,14 @@ public class StyleForkTests : IDisposable
     {
         Key(KeyCode.F8);
         Restyle();
+        Assert.Equal(3, PanelsShown());
         string styled = Look();
         if (key) Key(KeyCode.F8);
         else StyleFork.current.fork.m_apply.onClick.Invoke();
         Step();
 
         Assert.False(StyleFork.Visible);
+        Assert.Equal(0, PanelsShown()); // they go with the window
         Assert.Equal(styled, Look());
     }
 
@@ -135,6 +114,8 @@ public class StyleForkTests : IDisposable
         Step();
 
         Assert.False(StyleFork.Visible);
+        Assert.False(Menu.IsVisible()); // the style screen's Escape, not the game menu's
+        Assert.Equal(0, PanelsShown());
         Assert.Equal(before, Look());
     }
 
@@ -159,14 +140,15 @@ public class StyleForkTests : IDisposable
     public void ApplyKeepsADarkHairOnTheGamesBody()
     {
         MainConfig.maleZalrotro.Value = false; // Bjorn keeps the game's body: the window's sliders set his hair
-        player.SetHairColor(new Vector3(0.1f, 0.1f, 0.1f)); // the hair level slider at its lowest
+        Vector3 dark = Utils.ColorToVec3(Color.Lerp(barber.m_hairColor0, barber.m_hairColor1, 0.5f) * barber.m_hairMinLevel);
+        player.SetHairColor(dark); // the hair level slider at its lowest
         Step();
         Key(KeyCode.F8);
         Step(); // the window's sliders drive the hair of a body without a profile
         StyleFork.current.fork.m_apply.onClick.Invoke();
         Step();
 
-        Assert.Equal(0.1f, player.GetHairColor().x, 3);
+        Assert.Equal(dark.x, player.GetHairColor().x, 3);
     }
 
     [Fact]

@@ -15,13 +15,13 @@ internal static class NativeStyle
     private static readonly AccessTools.FieldRef<Localization, Dictionary<TMP_Text, string>> TextKeys =
         AccessTools.FieldRefAccess<Localization, Dictionary<TMP_Text, string>>("textMeshStrings");
 
-    // The backing panel of the customizer's window (the barber's root panel, or the creator's controls):
-    // the nearest Image on it or above it. Marked as a Frame.
+    // The backing panel of the customizer's window (the barber's or the style copy's root panel, or the creator's
+    // controls): the nearest Image on it or above it. Marked as a Frame.
     internal static RectTransform WindowBackground(PlayerCustomizaton p)
     {
         if (!p)
             return null;
-        GameObject window = p.m_barberGui && p.m_rootPanel ? p.m_rootPanel : p.gameObject;
+        GameObject window = (p.m_barberGui || StyleFork.current && p == StyleFork.current.fork) && p.m_rootPanel ? p.m_rootPanel : p.gameObject;
         Image background = window.GetComponentInParent<Image>(true);
         RectTransform rect = background ? background.rectTransform : window.transform as RectTransform;
         if (rect && !rect.GetComponent<Frame>())

@@ -86,7 +86,7 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    public float m_attackDrawTime; // seconds the bow has been drawn (host-set); a full draw takes one second here
+    public float m_attackDrawTime; // seconds the bow has been drawn (Player.Update); a full draw takes one second here
     public ItemDrop.ItemData m_weaponLoaded;
 
     protected Inventory m_inventory;
@@ -247,8 +247,8 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-    // State the host sets.
-    public bool m_inBed, m_inEmote, m_inCutscene;
+    // State the host sets; m_attackHold is the attack button held down.
+    public bool m_inBed, m_inEmote, m_inCutscene, m_attackHold;
 
     private Vector3 m_skinColor = Vector3.one;
     private Vector3 m_hairColor = Vector3.one;
@@ -263,13 +263,18 @@ public class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
+    // A bow is drawn while the attack is held, the draw growing with the frame's time; letting go shoots and ends it.
+    private void Update() => m_attackDrawTime = m_attackHold && IsBowEquipped() ? m_attackDrawTime + Time.deltaTime : 0f;
+
+    private bool IsBowEquipped() => GetCurrentWeapon()?.m_shared.m_attack.m_bowDraw ?? false;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate() { }
 
     public bool InBed() => m_inBed;
     public bool InCutscene() => m_inCutscene;
     public bool InEmote() => m_inEmote;
-    public bool IsDrawingBow() => m_attackDrawTime > 0f && (GetCurrentWeapon()?.m_shared.m_attack.m_bowDraw ?? false);
+    public bool IsDrawingBow() => m_attackDrawTime > 0f && IsBowEquipped();
 
     public int GetPlayerModel() => m_modelIndex;
     public void SetPlayerModel(int index)

@@ -55,10 +55,21 @@ public class Chat : MonoBehaviour
 	public bool HasFocus() => Focus;
 }
 
+// The pause menu of the game's Hud: Escape in game opens and closes it, unless another window has that key.
 public class Menu : MonoBehaviour
 {
-	public static bool Visible; // stand-in switch: the pause menu is open
+	public static bool Visible; // the pause menu is open
 	public static bool IsVisible() => Visible;
+
+	private void Update()
+	{
+		if (!ZInput.GetKeyDown(KeyCode.Escape) || !Player.m_localPlayer) return;
+		if (!Visible && (Console.IsVisible() || TextInput.IsVisible() || InventoryGui.IsVisible() || Minimap.IsOpen()
+			|| PlayerCustomizaton.IsBarberGuiVisible())) return;
+		Visible = !Visible;
+	}
+
+	private void OnDestroy() => Visible = false;
 }
 
 public class InventoryGui : MonoBehaviour
