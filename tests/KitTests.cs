@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using BodyReplacer;
 using CyvaNix.ModSettings;
 using Example;
@@ -67,6 +68,43 @@ public class KitTests : IDisposable
             Assert.Equal("Bearbeiten", Localization.instance.Localize("$bodyreplacer_edit"));
         }
         finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public void AppearancePanelFollowsTheGamesLanguage()
+    {
+        string file = Path.Combine(Path.GetDirectoryName(plugin.Info.Location), "translations_German.txt");
+        File.WriteAllText(file, "bodyreplacer_appearance = Aussehen\nbodyreplacer_hair_hue = Haarfarbton\n");
+        try
+        {
+            Localization.instance.SetLanguage("German");
+            FrameLoop.Step();
+            Host.Menu();
+            Host.Startup.OnCharacterNew();
+            Host.Startup.m_newCharacterPanel.GetComponentInChildren<PlayerCustomizaton>(true).m_femaleToggle.isOn = true;
+            FrameLoop.Step();
+            FrameLoop.Step();
+            var texts = Array.ConvertAll(Find<Image>("Zalrotro Appearance").GetComponentsInChildren<TMP_Text>(false), t => t.text);
+            Assert.Contains("Aussehen", texts);
+            Assert.Contains("Haarfarbton", texts);
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public void AConfigFileReplacedByARenameIsReloaded()
+    {
+        string path = plugin.Config.ConfigFilePath, temp = path + ".tmp";
+        for (int i = 0; i < 60; i++) { FrameLoop.Step(); Thread.Sleep(10); } // the start's own writes reload first
+        File.WriteAllText(temp, Saved().Replace("ToonShading = false", "ToonShading = true"));
+        File.Move(temp, path, true);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!MainConfig.toonShading.Value && clock.Elapsed.TotalSeconds < 3)
+        {
+            FrameLoop.Step();
+            Thread.Sleep(20);
+        }
+        Assert.True(MainConfig.toonShading.Value);
     }
 
     [Fact]

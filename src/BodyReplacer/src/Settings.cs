@@ -44,11 +44,12 @@ namespace BodyReplacer
             {
                 watcher = new FileSystemWatcher(Path.GetDirectoryName(path), Path.GetFileName(path))
                 {
-                    NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite
+                    NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.FileName
                 };
                 // Saving in an editor can raise both, and some replace the file rather than write it.
                 watcher.Changed += (a, b) => fileChanged = true;
                 watcher.Created += (a, b) => fileChanged = true;
+                watcher.Renamed += (a, b) => fileChanged = true;
                 watcher.EnableRaisingEvents = true;
             }
             catch (Exception e)
