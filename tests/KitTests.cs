@@ -39,9 +39,14 @@ public class KitTests : IDisposable
 
     string Saved() => File.ReadAllText(plugin.Config.ConfigFilePath);
 
+    // In game, Escape opens the game's menu, which shows the Mod Settings button.
     void OpenPanel()
     {
-        Menu.Visible = true;
+        Host.Spawn(Host.Profile("Astrid"));
+        FrameLoop.Step();
+        ZInput.Down.Add(KeyCode.Escape);
+        FrameLoop.Step();
+        ZInput.EndFrame();
         FrameLoop.Step();
         Find<Button>("Mod Settings").onClick.Invoke();
         Assert.True(SettingsPanel.IsOpen);
@@ -125,11 +130,11 @@ public class KitTests : IDisposable
         Assert.Contains("ToonShading = false", Saved());
 
         Find<Image>("StyleKey").transform.Find("Value").GetComponent<Button>().onClick.Invoke();
-        ZInput.Down.Add(KeyCode.F10);
+        ZInput.Down.Add(KeyCode.K);
         FrameLoop.Step();
         ZInput.EndFrame();
-        Assert.Equal(KeyCode.F10, MainConfig.styleKey.Value.MainKey);
-        Assert.Contains("StyleKey = F10", Saved());
+        Assert.Equal(KeyCode.K, MainConfig.styleKey.Value.MainKey);
+        Assert.Contains("StyleKey = K", Saved());
 
         GameObject styleKey = Find<Image>("StyleKey").gameObject;
         Find<Image>("General").GetComponent<Button>().onClick.Invoke();
