@@ -40,9 +40,10 @@ public class BodyTests : IDisposable
     {
         GameObject go = Object.Instantiate(Host.PlayerPrefab, at, Quaternion.identity);
         Object.DestroyImmediate(go.GetComponent<Player>());
-        go.AddComponent<Humanoid>().GetComponent<VisEquipment>().SetModel(model);
+        Humanoid creature = go.AddComponent<Humanoid>();
+        go.GetComponent<VisEquipment>().SetModel(model);
         Step();
-        return go.GetComponent<Humanoid>();
+        return creature;
     }
 
     // Bjorn coming in as another client's player.
