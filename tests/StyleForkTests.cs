@@ -152,6 +152,25 @@ public class StyleForkTests : IDisposable
     }
 
     [Fact]
+    public void TheBarberAndTheStyleCopyKeepTheirOwnPanels()
+    {
+        barber.m_rootPanel.SetActive(true);
+        Step();
+        barber.m_cancel.onClick.Invoke();
+        Step();
+        Key(KeyCode.F8);
+        Step();
+
+        Assert.Equal(3, PanelsShown());
+        Assert.Contains(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "Zalrotro Body"); // the copy's own panel
+        ZInput.Down.Add(KeyCode.Escape);
+        Step();
+        barber.m_rootPanel.SetActive(true);
+        Step();
+        Assert.Equal(3, PanelsShown());
+    }
+
+    [Fact]
     public void NotOpenedOverTheGamesOwnBarber()
     {
         barber.m_rootPanel.SetActive(true);

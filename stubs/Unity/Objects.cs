@@ -534,7 +534,9 @@ namespace UnityEngine
 
         private void CopyFields(object from, object to)
         {
-            foreach (FieldInfo f in Fields(from.GetType())) f.SetValue(to, Copy(f.GetValue(from), 0));
+            // A copied component's [NonSerialized] fields stay as a new component has them, as in Unity.
+            foreach (FieldInfo f in Fields(from.GetType()))
+                if (!f.IsNotSerialized || from is not Component) f.SetValue(to, Copy(f.GetValue(from), 0));
         }
 
         // 0: kept as is; 1: struct holding references (walked); 2: class copied deeply (serializable data).
