@@ -163,8 +163,7 @@ public class StyleForkTests : IDisposable
 
         Assert.Equal(3, PanelsShown());
         Assert.Contains(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "Zalrotro Body"); // the copy's own panel
-        ZInput.Down.Add(KeyCode.Escape);
-        Step();
+        Key(KeyCode.Escape);
         barber.m_rootPanel.SetActive(true);
         Step();
         Assert.Equal(3, PanelsShown());
