@@ -256,6 +256,11 @@ namespace Example
             shared.m_animationState = ItemDrop.ItemData.AnimationState.Bow;
             shared.m_skillType = Skills.SkillType.Bows;
             Rigid(Item("ShieldWood", ItemType.Shield), Box("ShieldWood", new Vector3(-0.3f, -0.3f, -0.03f), new Vector3(0.3f, 0.3f, 0.03f)), wood);
+            // A fist weapon, worn over the right forearm and hand (skinned to them, as the game's claws are).
+            GameObject claw = Item("FistFenrirClaw", ItemType.OneHandedWeapon);
+            Skinned(claw, Box("FistFenrirClaw", new Vector3(0.5f, 1.39f, -0.05f), new Vector3(0.8f, 1.47f, 0.05f),
+                p => BoneIndex(p.x < 0.6f ? "RightForeArm" : "RightHand")), iron);
+            claw.GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed;
 
             // The creator's hairs and beards (PlayerCustomizaton lists ObjectDB items named Hair*/Beard*).
             Item("HairNone", ItemType.None);

@@ -64,7 +64,7 @@ namespace Example
         {
             string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             string rest = line.Substring(w[0].Length).Trim();
-            switch (w[0].ToLowerInvariant())
+            switch (w[0] = w[0].ToLowerInvariant())
             {
                 case "menu":
                     Host.Menu();

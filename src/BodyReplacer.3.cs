@@ -129,7 +129,7 @@ namespace BodyReplacer
             return x * x * (3 - 2 * x);
         }
 
-        const float LatLow = -0.3f, LatHigh = 0, FaceLow = -0.15f, FaceHigh = 0.2f, ExtFull = 0.67f, ExtNone = 0.92f;
+        const float LatLow = -0.3f, LatHigh = 0, FaceLow = -0.15f, FaceHigh = 0.2f, ExtFull = 0.92f, ExtNone = 0.67f;
         const float CorrectionTau = 0.08f;
         Vector3 correction, clear;
 
@@ -224,7 +224,7 @@ namespace BodyReplacer
             }
             Transform along = segment == 0 ? nativeUpper : nativeLower;
             Transform end = segment == 0 ? nativeLower : nativeHand;
-            Vector3 result = 0.5f * Vector3.one;
+            Vector3 result = Vector3.one;
             if (bone != along) return result;
             Transform from = segment == 0 ? upper : lower;
             Transform to = segment == 0 ? lower : hand;

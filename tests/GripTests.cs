@@ -69,6 +69,33 @@ public class GripTests : IDisposable
         Assert.True(Vector3.Distance(sock.GetChild(0).position, Bone("hand_r").position) < 0.02f);
     }
 
+    // A worn fist weapon: its forearm bone is stretched along the forearm only, not shrunk across it.
+    [Fact]
+    public void WornClawStretchesItsForearmOnlyAlongIt()
+    {
+        Equip("FistFenrirClaw");
+        FrameLoop.Step();
+        Vector3 worn = Bone("RightForeArm_grip").lossyScale;
+        Assert.Equal(1f, worn.y, 3);
+        Assert.Equal(1f, worn.z, 3);
+    }
+
+    // The native shoulders stand wider than the body's: the correction is given to the stretched arm holding a
+    // sword, not to a bent one.
+    [Fact]
+    public void HeldSwordCorrectsTheStretchedArmOnly()
+    {
+        Transform Native(string name) => astrid.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+        Native("RightShoulder").localPosition += new Vector3(0.1f, 0f, 0f);
+        Equip("SwordIron");
+        InGame.Step(30);
+        var rig = (GripRig)typeof(ZalrotroVisual).GetField("rig", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(astrid.GetComponent<ZalrotroVisual>());
+        Assert.True(rig.Right.Correction.magnitude > 0.05f);
+        Native("RightForeArm").localRotation = Quaternion.Euler(0f, 0f, 120f);
+        InGame.Step(30);
+        Assert.True(rig.Right.Correction.magnitude < 0.001f);
+    }
+
     [Fact]
     public void DrawnBowPosesTheLeftHandAndTheReleaseGivesItBack()
     {

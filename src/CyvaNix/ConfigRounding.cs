@@ -16,8 +16,8 @@ namespace CyvaNix.ModSettings
         {
             if (config == null)
                 return;
-            if (!s_files.ContainsKey(config))
-                config.SettingChanged += OnSettingChanged;
+            config.SettingChanged -= OnSettingChanged;
+            config.SettingChanged += OnSettingChanged;
             s_files[config] = Math.Max(0, decimals);
             bool changed = false;
             foreach (ConfigEntryBase entry in ((IDictionary<ConfigDefinition, ConfigEntryBase>)config).Values)
@@ -30,6 +30,11 @@ namespace CyvaNix.ModSettings
             if (entry == null)
                 return;
             s_entries[entry] = Math.Max(0, decimals);
+            if (entry.ConfigFile != null)
+            {
+                entry.ConfigFile.SettingChanged -= OnSettingChanged;
+                entry.ConfigFile.SettingChanged += OnSettingChanged;
+            }
             SaveIfNeeded(entry.ConfigFile, Normalize(entry));
         }
 

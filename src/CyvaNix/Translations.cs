@@ -95,7 +95,7 @@ namespace CyvaNix.ModSettings
 
         private static void LoadLanguage(string language)
         {
-            s_language = language;
+            s_language = Localization.instance != null ? language : null; // loaded again once the localization exists
             s_written = Written(language);
             s_translated.Clear();
             if (s_written != DateTime.MinValue)

@@ -372,7 +372,7 @@ internal sealed class ArmorDrape : MonoBehaviour
         // parameters every frame.
         want = Mathf.Round(want * 50f) / 50f;
 
-        if (!force && Mathf.Abs(want - curReach) < 0.001f) return;
+        if (!force && pose == poseMode && Mathf.Abs(want - curReach) < 0.001f) return;
 
         if (DebugLog && (force || pose != poseMode))
         {
