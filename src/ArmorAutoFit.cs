@@ -303,10 +303,10 @@ namespace BodyReplacer
             // Signed distance to the vanilla surface along its interpolated normal.
             private float VanillaSigned(Vector3 p, byte region)
             {
-                int ti = vanillaGrid.Closest(p, 0.3f, k => Near(region, sTriRegion[k]), out var into, out Vector3 bary);
+                int ti = vanillaGrid.Closest(p, 0.3f, k => Near(region, sTriRegion[k]), out var closest, out Vector3 bary);
                 if (ti < 0) { return float.MaxValue; }
                 Vector3 n = Unit(bary.x * sn[sTris[ti * 3]] + bary.y * sn[sTris[ti * 3 + 1]] + bary.z * sn[sTris[ti * 3 + 2]]);
-                return Vector3.Dot(p - into, n);
+                return Vector3.Dot(p - closest, n);
             }
 
             // Vanilla bone → target bone fractions, top 4.
@@ -393,10 +393,10 @@ namespace BodyReplacer
                 List<int> skinPts = SkinPoints(pos, region);
                 int coverFixes = Cover(pos, s0, region, tris, weld, adj, skinPts);
                 long tCover = timer.ElapsedMilliseconds - tField;
-                int posedShells = 0, posedModified = 0;
+                int posedAdopted = 0, posedMoved = 0;
                 if (poses.Count > 0)
                 {
-                    (posedShells, posedModified) = Posed(pos, outW, own, alpha, skinTri, skinBary, skinDist, tris, weld, adj, skinPts);
+                    (posedAdopted, posedMoved) = Posed(pos, outW, own, alpha, skinTri, skinBary, skinDist, tris, weld, adj, skinPts);
                 }
                 long tPose = timer.ElapsedMilliseconds - tField - tCover;
                 // Morph transfer: each body shape carries at full strength near the skin, down to
@@ -445,7 +445,7 @@ namespace BodyReplacer
                 }
                 j.outV = outV; j.outN = outN; j.outT = outT; j.outW = outW;
                 j.note = string.Format("{0} v, {1} pushed out of her skin, {2} follow her skin in motion, {3} pushed for motion, shapes {4} (field {5} ms, cover {6} ms, motion {7} ms)",
-                    n, coverFixes, posedShells, posedModified, j.shapes.Count, tField, tCover, tPose);
+                    n, coverFixes, posedAdopted, posedMoved, j.shapes.Count, tField, tCover, tPose);
             }
 
             // Rigid fit: one mesh in the space of its socket, fitted with the helmet profile.
@@ -491,11 +491,11 @@ namespace BodyReplacer
                     Bounds bounds = islandBounds[isle];
                     if (isle != body && bounds.size.magnitude < SmallPart)
                     {
-                        if (!partDelta.TryGetValue(isle, out Vector3 dd))
+                        if (!partDelta.TryGetValue(isle, out Vector3 delta))
                         {
-                            partDelta[isle] = dd = helmet.Fit(islandBounds[isle].center) - islandBounds[isle].center;
+                            partDelta[isle] = delta = helmet.Fit(islandBounds[isle].center) - islandBounds[isle].center;
                         }
-                        pos[i] = skin[i] + dd;
+                        pos[i] = skin[i] + delta;
                     }
                     else
                     {
@@ -575,7 +575,7 @@ namespace BodyReplacer
                     Vector3 q = tv[i];
                     if (q.x < lo.x || q.y < lo.y || q.z < lo.z ||
                         q.x > hi.x || q.y > hi.y || q.z > hi.z) { continue; }
-                    byte tr = vRegionOfTarget(i);
+                    byte tr = TargetRegion(i);
                     if (tr == Head && !headSkin) { continue; }
                     foreach (byte r in regions)
                         if (Near(r, tr)) { list.Add(i); break; }
@@ -680,28 +680,28 @@ namespace BodyReplacer
                 int[] tris, int[] weld, List<int>[] adj, List<int> skinPts)
             {
                 int n = p.Length;
-                int skinFit = skinPts.Count;
-                if (skinFit == 0) { return (0, 0); }
+                int skinCount = skinPts.Count;
+                if (skinCount == 0) { return (0, 0); }
                 Vector3[][] shellPos = new Vector3[poses.Count][];
                 Vector3[][] shellN = new Vector3[poses.Count][];
-                Vector3[] clothLocal = new Vector3[skinFit], clothNormal = new Vector3[skinFit];
-                for (int q = 0; q < skinFit; q++)
+                Vector3[] skinLocal = new Vector3[skinCount], skinNormal = new Vector3[skinCount];
+                for (int q = 0; q < skinCount; q++)
                 {
                     int i = skinPts[q];
                     Matrix4x4 inv = BlendMatrix(tSkinV, tw[i]).inverse;
-                    clothLocal[q] = inv.MultiplyPoint3x4(tv[i]);
-                    clothNormal[q] = inv.MultiplyVector(tn[i]);
+                    skinLocal[q] = inv.MultiplyPoint3x4(tv[i]);
+                    skinNormal[q] = inv.MultiplyVector(tn[i]);
                 }
                 for (int pose = 0; pose < poses.Count; pose++)
                 {
-                    shellPos[pose] = new Vector3[skinFit];
-                    shellN[pose] = new Vector3[skinFit];
+                    shellPos[pose] = new Vector3[skinCount];
+                    shellN[pose] = new Vector3[skinCount];
                     Matrix4x4[] skinV = poses[pose].skinV;
-                    for (int q = 0; q < skinFit; q++)
+                    for (int q = 0; q < skinCount; q++)
                     {
                         Matrix4x4 m = BlendMatrix(skinV, tw[skinPts[q]]);
-                        shellPos[pose][q] = m.MultiplyPoint3x4(clothLocal[q]);
-                        shellN[pose][q] = Unit(m.MultiplyVector(clothNormal[q]));
+                        shellPos[pose][q] = m.MultiplyPoint3x4(skinLocal[q]);
+                        shellN[pose][q] = Unit(m.MultiplyVector(skinNormal[q]));
                     }
                 }
                 Vector3[] p0 = (Vector3[])p.Clone();
@@ -730,24 +730,24 @@ namespace BodyReplacer
                             meshPose[i] = BlendMatrix(skinV, w[i]);
                             posed[i] = meshPose[i].MultiplyPoint3x4(restLocal[i]);
                         }
-                        Grid floor = new Grid(posed, tris, LatticeStep);
+                        Grid grid = new Grid(posed, tris, LatticeStep);
                         for (int t = 0; t < triN.Length; t++)
                         {
                             triN[t] = Unit(Vector3.Cross(posed[tris[t * 3 + 1]] - posed[tris[t * 3]],
                                 posed[tris[t * 3 + 2]] - posed[tris[t * 3]]));
                         }
-                        int[] rayTri = new int[skinFit];
-                        float[] rayT = new float[skinFit];
-                        Vector3[] rayBary = new Vector3[skinFit];
+                        int[] rayTri = new int[skinCount];
+                        float[] rayT = new float[skinCount];
+                        Vector3[] rayBary = new Vector3[skinCount];
                         Vector3[] origins = shellPos[pose], normals = shellN[pose];
-                        Parallel.For(0, skinFit, Workers, q =>
+                        Parallel.For(0, skinCount, Workers, q =>
                         {
                             Vector3 nq = normals[q];
-                            rayTri[q] = floor.Ray(origins[q], nq, coverReach,
+                            rayTri[q] = grid.Ray(origins[q], nq, coverReach,
                                 k => Vector3.Dot(triN[k], nq) > 0.2f,
                                 out rayT[q], out rayBary[q]);
                         });
-                        for (int q = 0; q < skinFit; q++)
+                        for (int q = 0; q < skinCount; q++)
                         {
                             Vector3 normal = shellN[pose][q];
                             int ti = rayTri[q];
@@ -849,7 +849,7 @@ namespace BodyReplacer
                 }
             }
 
-            private byte vRegionOfTarget(int i)
+            private byte TargetRegion(int i)
             {
                 return vertexRegion[i];
             }
@@ -920,7 +920,7 @@ namespace BodyReplacer
             }
 
             // Finds the cap's eye openings by rays from the front, then lifts them to her eyes.
-            internal string AlignEyes(Vector3[] a, int[] tris)
+            internal string AlignEyes(Vector3[] verts, int[] tris)
             {
                 ClearEyes();
                 if (!hasEyes) { return ""; }
@@ -933,7 +933,7 @@ namespace BodyReplacer
                 const float open = 0.3157895f;
                 int n = Mathf.CeilToInt(0.25263157f / step);
                 float ySum = 0, backSum = 0;
-                int countAlive = 0;
+                int sidesFound = 0;
                 foreach (float side in new[] { -1f, 1f })
                 {
                     bool[] hit = new bool[n];
@@ -944,7 +944,7 @@ namespace BodyReplacer
                         float nearest = float.MaxValue;
                         for (int j = 0; j + 2 < tris.Length; j += 3)
                         {
-                            if (Grid.RayTriangle(o, Vector3.forward, a[tris[j]], a[tris[j + 1]], a[tris[j + 2]],
+                            if (Grid.RayTriangle(o, Vector3.forward, verts[tris[j]], verts[tris[j + 1]], verts[tris[j + 2]],
                                     out float t, out _, out _) && t > 0 && t < nearest) { nearest = t; }
                         }
                         hit[i] = nearest < open;
@@ -961,10 +961,10 @@ namespace BodyReplacer
                     if (width < 0.008421053f || width > 0.06315789f) { continue; }
                     ySum += top - (first + last) * 0.5f * step;
                     backSum += (back[first - 1] + back[last]) * 0.5f;
-                    countAlive++;
+                    sidesFound++;
                 }
-                if (countAlive < 2) { return ""; }
-                Vector3 vanillaEyes = new Vector3(c.x, ySum / countAlive, backSum / countAlive);
+                if (sidesFound < 2) { return ""; }
+                Vector3 vanillaEyes = new Vector3(c.x, ySum / sidesFound, backSum / sidesFound);
                 eyeLat = Mathf.Asin(Mathf.Clamp(Unit(vanillaEyes - c).y, -1f, 1f));
                 for (int itr = 0; itr < 4; itr++)
                 {
@@ -1340,8 +1340,7 @@ namespace BodyReplacer
 
         internal static Mesh Made(string target, SkinnedMeshRenderer renderer)
         {
-            Mesh made;
-            return Enabled && renderer && SourceMesh(renderer) && cache.TryGetValue(MemoryKey(target, SourceMesh(renderer)), out made) ? made : null;
+            return Enabled && renderer && SourceMesh(renderer) && cache.TryGetValue(MemoryKey(target, SourceMesh(renderer)), out Mesh made) ? made : null;
         }
 
         internal static Mesh Fit(string target, SkinnedMeshRenderer smr, SkinnedMeshRenderer body)

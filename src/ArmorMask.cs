@@ -45,8 +45,7 @@ internal static class ArmorMask
 				"the face stays a shadow (no skull).");
 		}
 
-		var cloned = Plain(hood, "zalrotro_armor_mask");
-		shadows[key] = cached = cloned;
+		shadows[key] = cached = Plain(hood, "zalrotro_armor_mask");
 
 		if (cached.HasProperty("_Metallic")) cached.SetFloat("_Metallic", 0.9f);
 
@@ -64,8 +63,7 @@ internal static class ArmorMask
 		int key = hood.shader ? hood.shader.GetInstanceID() : 0;
 		if (eyes.TryGetValue(key, out var cached) && cached) return cached;
 
-		var cloned = Plain(hood, "zalrotro_armor_mask_eyes");
-		eyes[key] = cached = cloned;
+		eyes[key] = cached = Plain(hood, "zalrotro_armor_mask_eyes");
 
 		if (!white) white = Solid("zalrotro_armor_mask_white",
 			new Color32(255, 255, 255, 255));
