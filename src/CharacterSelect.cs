@@ -338,16 +338,16 @@ namespace BodyReplacer
             }
             else
             {
-                title = Label(panel, "", PanelGap, GUIManager.Instance.ValheimOrange, TextAlignmentOptions.Center);
+                title = Label(panel, "", 32f, GUIManager.Instance.ValheimOrange, TextAlignmentOptions.Center);
             }
             title.text = Translations.Text("Characters");
             title.alignment = TextAlignmentOptions.Center;
             title.textWrappingMode = TextWrappingModes.NoWrap;
-            CyvaNix.ModSettings.Widgets.Place(title.gameObject, new Vector2(0f, 1f), Vector2.one, new Vector2(PanelGap - 10f, -66f), new Vector2(10f - PanelGap, -22f));
+            Widgets.Place(title.gameObject, new Vector2(0f, 1f), Vector2.one, new Vector2(Pad, -(Pad + TitleHeight)), new Vector2(-Pad, -Pad));
 
             // The hint under it, where the list starts.
             float top = Pad + TitleHeight + 4f;
-            CyvaNix.ModSettings.Widgets.Place(Label(panel, Translations.Text("Double-click a character to play"), 16f, GUIManager.Instance.ValheimBeige, TextAlignmentOptions.Center).gameObject, new Vector2(0f, 1f), Vector2.one, new Vector2(Pad, -(top + Pad)), new Vector2(-Pad, -top));
+            Widgets.Place(Label(panel, Translations.Text("Double-click a character to play"), 16f, GUIManager.Instance.ValheimBeige, TextAlignmentOptions.Center).gameObject, new Vector2(0f, 1f), Vector2.one, new Vector2(Pad, -(top + Pad)), new Vector2(-Pad, -top));
             top += HintHeight + ButtonGap;
 
             // The list: a copy of the game's world list with its mask and scroll bar, emptied of its rows.
@@ -361,11 +361,11 @@ namespace BodyReplacer
                 DestroyImmediate(content.GetChild(i).gameObject);
             }
             content.anchoredPosition = Vector2.zero;
-            CyvaNix.ModSettings.Widgets.Place(list, Vector2.zero, Vector2.one, new Vector2(Pad, listBottom), new Vector2(-Pad, -top));
+            Widgets.Place(list, Vector2.zero, Vector2.one, new Vector2(Pad, listBottom), new Vector2(-Pad, -top));
 
             // The line to show when there's nobody to play.
             empty = Label(scroll.viewport ? scroll.viewport : list.transform, Translations.Text("No characters yet"), 18f, GUIManager.Instance.ValheimBeige, TextAlignmentOptions.Center);
-            CyvaNix.ModSettings.Widgets.Fill(empty.gameObject, 0f);
+            Widgets.Fill(empty.gameObject, 0f);
 
             Transform window = fs.m_selectCharacterPanel.transform.Find("BottomWindow");
             Button manage = window?.Find("ManageSaves")?.GetComponent<Button>();
@@ -495,7 +495,7 @@ namespace BodyReplacer
         private Mirror AddButton(Button vanilla, Action click, float at, float height)
         {
             Button button = Copy(vanilla ? vanilla.gameObject : fs.m_csNewButton.gameObject, panel).GetComponent<Button>();
-            CyvaNix.ModSettings.Widgets.Place(button.gameObject, Vector2.zero, new Vector2(1f, 0f), new Vector2(Pad, at), new Vector2(-Pad, at + height));
+            Widgets.Place(button.gameObject, Vector2.zero, new Vector2(1f, 0f), new Vector2(Pad, at), new Vector2(-Pad, at + height));
             button.onClick.AddListener(() =>
             {
                 if (click != null)
@@ -923,8 +923,8 @@ namespace BodyReplacer
             Slot look = slots.FirstOrDefault(s => s.Profile == focused);
             if (look != null)
             {
-                Vector3 eye = look.Pos;
-                Frame(new List<Vector3> { eye }, FocusRadius, FocusDistance, eye.y + FocusHeight, eye.y + FocusLook);
+                Vector3 spot = look.Pos;
+                Frame(new List<Vector3> { spot }, FocusRadius, FocusDistance, spot.y + FocusHeight, spot.y + FocusLook);
                 return;
             }
             List<Vector3> people = slots.Select(s => s.Pos).Append(fire.position).ToList();

@@ -213,8 +213,8 @@ internal sealed class StyleFork : MonoBehaviour
         if (cancel && player)
         {
             player.SetPlayerModel(model);
-            ((Humanoid)player).SetHair(hair);
-            ((Humanoid)player).SetBeard(beard);
+            player.SetHair(hair);
+            player.SetBeard(beard);
             player.SetHairColor(hairColor);
             player.SetSkinColor(skinColor);
         }
