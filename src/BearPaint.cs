@@ -102,7 +102,7 @@ namespace BodyReplacer
             {
                 return null;
             }
-            paw = new Material(ArmorAssets.PaintShader) { name = "zalrotro_armor_paint_bear_paw", renderQueue = 2503 };
+            paw = new Material(ArmorAssets.PaintShader) { name = "zalrotro_armor_paint_bear_paw", renderQueue = ZalrotroTattoos.PaintQueue };
             paw.SetTexture("_MainTex", print);
             paw.SetTexture("_CoverMask", Texture2D.whiteTexture);
             return paw;

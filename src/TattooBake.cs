@@ -10,7 +10,7 @@ namespace BodyReplacer
         {
             byte[] rgba = new byte[size * size * 4];
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < TattooDesigns.AreaCount; i++)
             {
                 if (choice.Designs[i] > 0)
                 {
@@ -35,7 +35,7 @@ namespace BodyReplacer
                     !choice.Has(area)) return;
 
                 float ink = TattooDesigns.Ink(area, choice.Designs[(int)area], s, g) *
-                            0.7f;
+                            TattooDesigns.Opacity;
                 int i4 = texel * 4;
                 var def = TattooDesigns.Inks[choice.Inks[(int)area]];
                 rgba[i4] = def.R;
@@ -72,8 +72,8 @@ namespace BodyReplacer
                 if (Math.Abs(area2) < 1e-8f) continue;
 
                 V3 pa = g.Positions[i], pb = g.Positions[j], pc = g.Positions[k];
-                float perimeter = (V3.Cross(pb - pa, pc - pa).Length) / Math.Abs(area2);
-                float px = (float)Math.Sqrt(perimeter);
+                float areaPerTexel = (V3.Cross(pb - pa, pc - pa).Length) / Math.Abs(area2);
+                float px = (float)Math.Sqrt(areaPerTexel);
 
                 int minX = Math.Max(0, (int)Math.Floor(Math.Min(ax, Math.Min(bx, cx))));
                 int maxX = Math.Min(width - 1, (int)Math.Ceiling(Math.Max(ax, Math.Max(bx, cx))));

@@ -10,8 +10,8 @@ internal sealed class TattooChoice : IEquatable<TattooChoice>
 {
     public const string Key = "zalrotro_tattoo_v1";
 
-    public readonly int[] Designs = new int[5];
-    public readonly int[] Inks = new int[5];
+    public readonly int[] Designs = new int[TattooDesigns.AreaCount];
+    public readonly int[] Inks = new int[TattooDesigns.AreaCount];
 
     public bool IsNone => Array.TrueForAll(Designs, d => d <= 0);
     public bool Has(TattooArea area) => Designs[(int)area] > 0;
@@ -50,7 +50,7 @@ internal sealed class TattooChoice : IEquatable<TattooChoice>
             return choice;
         }
         var parts = text.Split(',');
-        for (var i = 0; i < parts.Length && i < 5; i++)
+        for (var i = 0; i < parts.Length && i < TattooDesigns.AreaCount; i++)
         {
             var pair = parts[i].Split('.');
             if (pair.Length == 2 && int.TryParse(pair[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var design)

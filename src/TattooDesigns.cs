@@ -122,14 +122,14 @@ namespace BodyReplacer
 
         private static Feather[] MakeFeathers(int count, float length, float growth, float width)
         {
-            Feather[] rows = new Feather[count];
+            Feather[] feathers = new Feather[count];
             for (int i = 0; i < count; i++)
             {
                 float u = (i + 0.5f) / count;
                 WingEdge(u, out float x, out float y);
                 double theta = (-92 + 58 * u) * Math.PI / 180;
                 float feather = length + growth * u;
-                rows[i] = new Feather
+                feathers[i] = new Feather
                 {
                     Ax = x,
                     Ay = y,
@@ -138,7 +138,7 @@ namespace BodyReplacer
                     Half = feather * width,
                 };
             }
-            return rows;
+            return feathers;
         }
 
         public static int DesignCount(TattooArea area)
@@ -183,7 +183,7 @@ namespace BodyReplacer
                     return Symbol(Valknut, x, y - 1.32f, 0.55f, 0.070f, px);
                 case 3:
                 {
-                    if (y > -2.10f || y < -3.30f || ax > TattooDesigns.Opacity) return 0;
+                    if (y > -2.10f || y < -3.30f || ax > 0.70f) return 0;
                     return Math.Max(
                         Math.Max(Stroke(Segment(x, y, 0.0f, -2.35f, 0.0f, -3.05f), 0.045f, px), Stroke(Segment(ax, y, 0.30f, -2.40f, 0.30f, -2.90f), 0.040f, px)),
                         Math.Max(Stroke(Segment(ax, y, 0.0f, -2.25f, 0.36f, -2.25f), 0.030f, px), Stroke(Ring(ax, y, 0.30f, -3.00f, 0.0f), 0.05f, px)));
@@ -262,7 +262,7 @@ namespace BodyReplacer
                     float top = g.NeckY - g.BackY - 0.05f;
                     float bottom = g.WaistY - g.BackY + 0.03f;
                     if (Math.Abs(x) > h || y > top + h || y < bottom - h) return 0;
-                    int row = (int)Math.Round((double)((top - y) / w));
+                    int row = (int)Math.Round((top - y) / w);
                     float cy = top - row * w;
                     if (row < 0 || cy < bottom) return 0;
                     return Stroke(RuneDistance(row % Runes.Length, x / h + 0.30f, (y - cy) / h + 0.50f) * h, 0.0014f, px);
@@ -395,14 +395,13 @@ namespace BodyReplacer
             float sec = (float)Math.Sqrt(1 + c1 * c1);
             float e0 = Math.Abs(v - c0) / sec;   // distance to the first strand
             float e1 = Math.Abs(v + c0) / sec;   // distance to the second strand
-            float thin = line;
-            float slant = Stroke(Math.Abs(e0 - a), thin, px);
-            float edge = Stroke(Math.Abs(e1 - a), thin, px);
+            float first = Stroke(Math.Abs(e0 - a), line, px);
+            float second = Stroke(Math.Abs(e1 - a), line, px);
             int cell = (int)Math.Round(2 * u / period);
             float clear = a + gap;
-            if ((cell & 1) == 0) edge *= Clamp01((e0 - clear) / px + 0.5f);      // first strand on top
-            else slant *= Clamp01((e1 - clear) / px + 0.5f);                     // second strand on top
-            return Math.Max(slant, edge);
+            if ((cell & 1) == 0) second *= Clamp01((e0 - clear) / px + 0.5f);      // first strand on top
+            else first *= Clamp01((e1 - clear) / px + 0.5f);                     // second strand on top
+            return Math.Max(first, second);
         }
 
         private static float Serpent(float turn, float t, float t0, float t1, float turns,
@@ -491,13 +490,13 @@ namespace BodyReplacer
             }
             // Upper edge of the wing, along the curve the feathers grow from.
             float d2 = float.MaxValue;
-            float px0 = WingP0x, py0 = WingP0y;
+            float lastX = WingP0x, lastY = WingP0y;
             for (int i = 1; i <= 16; i++)
             {
                 WingEdge(i / 16f, out float qx, out float qy);
-                d2 = Math.Min(d2, Segment(ax, y, px0, py0, qx, qy));
-                px0 = qx;
-                py0 = qy;
+                d2 = Math.Min(d2, Segment(ax, y, lastX, lastY, qx, qy));
+                lastX = qx;
+                lastY = qy;
             }
             return Math.Max(v * Clamp01((d2 - 0.004f) / px + 0.5f), Stroke(d2, 0.0028f, px));
         }
@@ -519,13 +518,13 @@ namespace BodyReplacer
         private static float Valknut(float x, float y, float w, float px)
         {
             const float R = 0.20f;
-            float me = 0.74f;
+            float size = 0.74f;
             float[] d = new float[3];
             for (int i = 0; i < 3; i++)
             {
                 double t = (90 + 120 * i) * Math.PI / 180.0;
                 d[i] = TriangleDistance(x, y,
-                    R * (float)Math.Cos(t), R * (float)Math.Sin(t) + 0.06f, me);
+                    R * (float)Math.Cos(t), R * (float)Math.Sin(t) + 0.06f, size);
             }
             // Each triangle passes under its neighbour, so the three interlace.
             float v = 0f;
@@ -645,7 +644,7 @@ namespace BodyReplacer
             {
                 double psi = -120.0 * i * Math.PI / 180.0;
                 float cs = (float)Math.Cos(psi), sn = (float)Math.Sin(psi);
-                d[i] = HornDistance((0f - x) * cs - y * sn, (0f - x) * sn + y * cs);
+                d[i] = HornDistance(-x * cs - y * sn, -x * sn + y * cs);
             }
             float v = 0f;
             for (int i = 0; i < 3; i++)
@@ -661,17 +660,17 @@ namespace BodyReplacer
             t -= Math.Floor(t / (2 * Math.PI)) * Math.PI * 2;
             const float Reach = 0.50f;
             float dr = Distance(x, y, 0.20f, 0.30f);
-            const double TAO = 230 * Math.PI / 180;       // sweep of the horn
-            const float W = 0.33f;                        // inner end of the closing stroke
-            if (t <= TAO)
+            const double Sweep = 230 * Math.PI / 180;     // sweep of the horn
+            const float Inner = 0.33f;                    // inner end of the closing stroke
+            if (t <= Sweep)
             {
-                float u = (float)(t / TAO);
-                return Math.Abs(dr - Reach) - WingP2x * (float)Math.Pow(1 - u, 0.85);
+                float u = (float)(t / Sweep);
+                return Math.Abs(dr - Reach) - 0.17f * (float)Math.Pow(1 - u, 0.85);
             }
             double at = -190.0 * Math.PI / 180.0;
             float a = Distance(x, y, 0.20f + 0.5f * (float)Math.Cos(at), 0.30f + 0.5f * (float)Math.Sin(at));
             float cos = (float)Math.Cos(40 * Math.PI / 180.0), sin = (float)Math.Sin(40 * Math.PI / 180.0);
-            float b = Segment(x, y, 0.20f + W * cos, 0.30f + W * sin, 0.20f + 0.67f * cos, 0.30f + 0.67f * sin);
+            float b = Segment(x, y, 0.20f + Inner * cos, 0.30f + Inner * sin, 0.20f + 0.67f * cos, 0.30f + 0.67f * sin);
             return Math.Min(a, b);
         }
 
@@ -686,10 +685,10 @@ namespace BodyReplacer
             float grip = Math.Max(Math.Abs(along + 0.75f) - 0.16f, aa - 0.04f);
             float pommel = Distance(aa, along, 0f, -0.95f) - 0.06f;
             inside = Math.Min(Math.Min(blade, guard), Math.Min(grip, pommel));
-            float fuller = Math.Min(Math.Abs(blade), Math.Abs(guard));
-            float pole = Math.Min(Math.Abs(grip), Math.Abs(pommel));
-            float sign = Segment(aa, along, 0.00f, -0.46f, 0.00f, 0.70f);
-            return Math.Min(Math.Min(fuller, pole), sign);
+            float bladeAndGuard = Math.Min(Math.Abs(blade), Math.Abs(guard));
+            float gripAndPommel = Math.Min(Math.Abs(grip), Math.Abs(pommel));
+            float fuller = Segment(aa, along, 0.00f, -0.46f, 0.00f, 0.70f);
+            return Math.Min(Math.Min(bladeAndGuard, gripAndPommel), fuller);
         }
 
         private static float CrossedSwords(float x, float y, float w, float px)
@@ -708,25 +707,25 @@ namespace BodyReplacer
 
         private static float RuneSeal(float x, float y, float w, float px)
         {
-            float rSq = (float)Math.Sqrt(x * x + y * y);
-            float m = Stroke(Math.Min(Math.Abs(rSq - 0.98f), Math.Min(Math.Abs(rSq - 0.80f), Math.Abs(rSq - 0.50f))), w, px);
+            float rho = (float)Math.Sqrt(x * x + y * y);
+            float m = Stroke(Math.Min(Math.Abs(rho - 0.98f), Math.Min(Math.Abs(rho - 0.80f), Math.Abs(rho - 0.50f))), w, px);
             float az = (float)Math.Atan2(y, x);
-            if (rSq > 0.80f && rSq < 0.98f)
+            if (rho > 0.80f && rho < 0.98f)
             {
                 // Knotwork round the outer ring.
                 float unit = (float)(2 * Math.PI / 20 * 0.89);
-                m = Math.Max(m, Plait(az * 0.89f, rSq - 0.89f, 0.075f, unit, px, w * 0.6f, w * 1.2f));
+                m = Math.Max(m, Plait(az * 0.89f, rho - 0.89f, 0.075f, unit, px, w * 0.6f, w * 1.2f));
             }
-            else if (rSq > 0.52f && rSq < 0.78f)
+            else if (rho > 0.52f && rho < 0.78f)
             {
                 int n = Runes.Length;
                 float k = (float)((az + Math.PI) / (2 * Math.PI)) * n;
                 int i = (int)Math.Min(n - 1, Math.Floor(k));
                 float an = (k - i - 0.5f) * (float)(Math.PI * 2 / n) * 0.65f;
                 float radius = 0.18f;
-                m = Math.Max(m, Stroke(RuneDistance(n - 1 - i, -an / radius + 0.30f, (rSq - 0.56f) / radius) * radius, w * 0.9f, px));
+                m = Math.Max(m, Stroke(RuneDistance(n - 1 - i, -an / radius + 0.30f, (rho - 0.56f) / radius) * radius, w * 0.9f, px));
             }
-            else if (rSq < 0.46f)
+            else if (rho < 0.46f)
             {
                 m = Math.Max(m, Triskelion(x / 0.42f, y / 0.42f, w / 0.42f, px / 0.42f));
             }
@@ -752,12 +751,12 @@ namespace BodyReplacer
                 axes *= Clamp01((rho - 0.58f) / px + 0.5f);    // not over the shield
             }
             // rims, and a diamond of lines between the inner rims
-            float power = Math.Min(Math.Abs(rho - 0.55f), Math.Min(Math.Abs(rho - 0.45f), Math.Abs(rho - 0.20f)));
+            float rims = Math.Min(Math.Abs(rho - 0.55f), Math.Min(Math.Abs(rho - 0.45f), Math.Abs(rho - 0.20f)));
             float a0 = Math.Abs(x), a1 = Math.Abs(y);
             float d00 = (a0 + a1) * 0.7071068f;
             float d45 = Math.Abs(a0 - a1) * 0.7071068f;
             float d45v = d00 > 0.2f && d00 < 0.45f ? Math.Abs(d45 - 0.035f) : float.MaxValue;
-            float edge = Stroke(Math.Min(power, d45v), w, px);
+            float edge = Stroke(Math.Min(rims, d45v), w, px);
             float boss = Fill(rho - 0.12f, px);
             float bp = (float)(Math.Atan2(y, x) / (2 * Math.PI)) * 16;
             float bQ = (bp - (float)Math.Floor(bp) - 0.5f) * (float)(2 * Math.PI * 0.5 / 16);
@@ -786,12 +785,11 @@ namespace BodyReplacer
             int n = Math.Max(1, (int)(length / (h * 1.05f)));
             float pitch = length / n;
             int i = Math.Max(0, Math.Min(n - 1, (int)(y / pitch)));
-            int g = BindruneRunes[i % BindruneRunes.Length];
-            bool mirr = g == 12 || g == 14;
+            int rune = BindruneRunes[i % BindruneRunes.Length];
+            bool mirr = rune == 12 || rune == 14;
             float cross = (i % 2 == 1) && !mirr ? -x : x;
             float v = (i * pitch + (pitch - h) * 0.5f + h - y) / h;
-            float arms = Stroke(Math.Min(spine, RuneDistance(g, cross / h + (mirr ? 0.3f : 0f), v) * h), w, px);
-            return arms;
+            return Stroke(Math.Min(spine, RuneDistance(rune, cross / h + (mirr ? 0.3f : 0f), v) * h), w, px);
         }
 
         // A symbol painted on the limb, centred aroundCenter turns round it and
@@ -813,17 +811,17 @@ namespace BodyReplacer
             float xa = Math.Abs(x), ya = Math.Abs(y);
             float cross = Math.Min(Segment(xa, ya, 0.26f, 0, 0.80f, 0), Segment(xa, ya, 0, 0.26f, 0, 0.80f));
             float v = Stroke(Math.Min(rims, cross), w, px);
-            float hub = Fill(Distance(xa, ya, 0.375f, 0.375f) - 0.07f, px);
-            float pole = Fill(rho - 0.07f, px);
-            float wheel = 0f;
+            float dots = Fill(Distance(xa, ya, 0.375f, 0.375f) - 0.07f, px);
+            float centre = Fill(rho - 0.07f, px);
+            float rays = 0f;
             if (rho > 0.80f && rho < 1.0f)
             {
                 float az = (float)(Math.Atan2(y, x) / (2 * Math.PI)) * 16;
                 float Q = az - (float)Math.Floor(az) - 0.5f;
                 float hub2rim = (rho - 0.8f) / 0.2f;
-                wheel = Fill((Math.Abs(Q) - 0.5f * hub2rim) * 0.39f, px);
+                rays = Fill((Math.Abs(Q) - 0.5f * hub2rim) * 0.39f, px);
             }
-            return Math.Max(Math.Max(v, wheel), Math.Max(hub, pole));
+            return Math.Max(Math.Max(v, rays), Math.Max(dots, centre));
         }
 
         // ------------------------------------------------------------------
@@ -854,7 +852,7 @@ namespace BodyReplacer
             float y1 = y + length * (float)Math.Sin(a);
             // Pull the tip back inside the ring.
             float k = (float)Math.Sqrt(x1 * x1 + y1 * y1);
-            if (k > s1) { x1 *= s1 / k; y1 *= s1 / k; }
+            if (k > TipReach) { x1 *= TipReach / k; y1 *= TipReach / k; }
             list.AddRange(new[] { x, y, x1, y1, width });
             if (depth > 0)
             {
@@ -864,7 +862,7 @@ namespace BodyReplacer
             }
         }
 
-        private const float s1 = 0.9f;
+        private const float TipReach = 0.9f;
 
         private static float Yggdrasil(float x, float y, float w, float px)
         {

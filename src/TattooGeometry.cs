@@ -133,8 +133,7 @@ internal sealed class TattooGeometry {
 			if (Parts[i] != upper && Parts[i] != lower) continue;
 			var p = Positions[i].Mirrored;
 			limb.Locate(p, out float t, out _);
-			var q = Positions[i].Mirrored;
-			float d = Distance(limb, q, t);
+			float d = Distance(limb, p, t);
 			int b = Math.Min(bins - 1, (int)(t / Limb.Bin));
 			sum[b] += d;
 			count[b]++;
@@ -205,8 +204,8 @@ internal sealed class TattooGeometry {
 			var up = (new V3(0, 0, 1) - bone * bone.Z).Normalized;
 			var side = V3.Cross(up, bone);
 			if (side.X < 0) side = side * -1;
-			turn = (float)(Math.Atan2((double)V3.Dot(radial, side),
-				(double)V3.Dot(radial, up)) / (2 * Math.PI));
+			turn = (float)(Math.Atan2(V3.Dot(radial, side),
+				V3.Dot(radial, up)) / (2 * Math.PI));
 		}
 	}
 }
@@ -256,7 +255,7 @@ internal sealed class TattooPanel : MonoBehaviour {
 
 	private string Stored() {
 		return player != null && player.m_customData.TryGetValue(
-			"zalrotro_tattoo_v1", out string s) ? s : null;
+			TattooChoice.Key, out string s) ? s : null;
 	}
 
 	private void Build(PlayerCustomizaton p) {
@@ -277,7 +276,7 @@ internal sealed class TattooPanel : MonoBehaviour {
 		var inkOptions = TattooDesigns.Inks
 			.Select(i => new TMP_Dropdown.OptionData(
 				Translations.Text(i.Name))).ToList();
-		for (int a = 0; a < 5; a++) {
+		for (int a = 0; a < TattooDesigns.AreaCount; a++) {
 			var area = (TattooArea)a;
 			string label = TattooDesigns.AreaNames[a];
 			var row = Widgets.Box(rt, label, a % 2 == 0 ? Theme.RowEven
@@ -347,12 +346,12 @@ internal sealed class TattooPanel : MonoBehaviour {
 		string stored = Stored();
 		if (stored == shown) return;
 		shown = stored;
-		var beard = TattooChoice.Parse(stored);
+		var choice = TattooChoice.Parse(stored);
 		foreach (var row in rows) {
-			int design = beard.Designs[(int)row.Area];
+			int design = choice.Designs[(int)row.Area];
 			row.Design.SetValueWithoutNotify(design);
 			row.Design.RefreshShownValue();
-			row.Ink.SetValueWithoutNotify(beard.Inks[(int)row.Area]);
+			row.Ink.SetValueWithoutNotify(choice.Inks[(int)row.Area]);
 			row.Ink.RefreshShownValue();
 			// An ink needs a design beneath it.
 			row.Ink.interactable = design > 0;
@@ -362,17 +361,17 @@ internal sealed class TattooPanel : MonoBehaviour {
 	// Stores the changed choice on the player.
 	private void Choose(TattooArea area, int design, int ink) {
 		if (player == null) return;
-		var beard = TattooChoice.Parse(Stored());
-		if (design >= 0) beard.Designs[(int)area] = design;
-		if (ink >= 0) beard.Inks[(int)area] = ink;
-		Appearance.SetExtra(player, "zalrotro_tattoo_v1", beard.Encode());
+		var choice = TattooChoice.Parse(Stored());
+		if (design >= 0) choice.Designs[(int)area] = design;
+		if (ink >= 0) choice.Inks[(int)area] = ink;
+		Appearance.SetExtra(player, TattooChoice.Key, choice.Encode());
 		Refill();
 	}
 
 	// Restores what was stored when the panel opened if cancelled.
 	internal void Finish(bool cancel) {
 		if (cancel && captured && player != null)
-			Appearance.SetExtra(player, "zalrotro_tattoo_v1", before);
+			Appearance.SetExtra(player, TattooChoice.Key, before);
 		captured = false;
 		shown = "\u0000";
 	}

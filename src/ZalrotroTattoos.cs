@@ -91,7 +91,7 @@ namespace BodyReplacer
             if (Time.time >= nextRead)
             {
                 nextRead = Time.time + 0.25f;
-                string tattoos = Appearance.Extra(ve, "zalrotro_tattoo_v1");
+                string tattoos = Appearance.Extra(ve, TattooChoice.Key);
                 if (tattoos != seenChoice) { seenChoice = tattoos; choice = TattooChoice.Parse(tattoos); }
             }
 
@@ -125,7 +125,7 @@ namespace BodyReplacer
         private static TattooChoice For(TattooChoice c, bool face)
         {
             var r = c.Copy();
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < TattooDesigns.AreaCount; i++)
             { if ((i == 0) != face) { r.Designs[i] = 0; } }
             return r;
         }
@@ -143,7 +143,7 @@ namespace BodyReplacer
                 Release(o.Coming);
                 o.Coming = want; want.Users++;
             }
-            if (o.Coming != null && ((bool)Upload(o.Coming) || o.Coming.Failed))
+            if (o.Coming != null && (Upload(o.Coming) || o.Coming.Failed))
             { Release(o.Shown); o.Shown = o.Coming; o.Coming = null; }
 
             Texture2D image = o.Shown != null ? Upload(o.Shown) : null;
@@ -218,7 +218,7 @@ namespace BodyReplacer
                 catch (Exception e)
                 {
                     baked.Failed = true;
-                    UnityEngine.Debug.LogWarning("[BodyReplacer] Tattoos for " + target + " " + kind + " not drawn: " + e);
+                    Debug.LogWarning("[BodyReplacer] Tattoos for " + target + " " + kind + " not drawn: " + e);
                 }
             });
             return baked;
