@@ -42,10 +42,10 @@ namespace BodyReplacer
             public float rb1;
         }
 
-        private static readonly Dictionary<GameObject, List<MagicaCloth2.ColliderComponent>> colliders =
-            new Dictionary<GameObject, List<MagicaCloth2.ColliderComponent>>();
-        private static readonly Dictionary<GameObject, List<MagicaCloth2.ColliderComponent>> sitColliders =
-            new Dictionary<GameObject, List<MagicaCloth2.ColliderComponent>>();
+        private static readonly Dictionary<GameObject, List<ColliderComponent>> colliders =
+            new Dictionary<GameObject, List<ColliderComponent>>();
+        private static readonly Dictionary<GameObject, List<ColliderComponent>> sitColliders =
+            new Dictionary<GameObject, List<ColliderComponent>>();
         internal static float ArmorClearance = 0.02f;
         internal static float ArmorMaxGrowth = 0.06f;
         internal static float ArmorPercentile = 0.98f;
@@ -88,12 +88,12 @@ namespace BodyReplacer
         internal static float CapeRadiusMale = 0.035f;
         internal static float CapeHipInflate = 0f;
 
-        private static List<MagicaCloth2.ColliderComponent> SitColliderSet(GameObject visual, string target, float butt)
+        private static List<ColliderComponent> SitColliderSet(GameObject visual, string target, float butt)
         {
             if (!sitColliders.TryGetValue(visual, out var set) || !set.TrueForAll(c => c))
             {
                 DestroyAll(set);
-                set = new List<MagicaCloth2.ColliderComponent>();
+                set = new List<ColliderComponent>();
                 foreach (string entry in ArmorAssets.SitColliders(target))
                 {
                     string[] f = entry.Split('|');
@@ -114,12 +114,12 @@ namespace BodyReplacer
                     fit.rb1 = P(16);
                     if ((fit.a0 - fit.b0).sqrMagnitude < 1e-10f)
                     {
-                        set.Add(go.AddComponent<MagicaCloth2.MagicaSphereCollider>());
+                        set.Add(go.AddComponent<MagicaSphereCollider>());
                     }
                     else
                     {
-                        var cap = go.AddComponent<MagicaCloth2.MagicaCapsuleCollider>();
-                        cap.direction = MagicaCloth2.MagicaCapsuleCollider.Direction.Y;
+                        var cap = go.AddComponent<MagicaCapsuleCollider>();
+                        cap.direction = MagicaCapsuleCollider.Direction.Y;
                         set.Add(cap);
                     }
                 }
@@ -135,13 +135,13 @@ namespace BodyReplacer
                 var b = Vector3.Lerp(fit.b0, fit.b1, blend);
                 float ra = Mathf.Lerp(fit.ra0, fit.ra1, blend);
                 float rb = Mathf.Lerp(fit.rb0, fit.rb1, blend);
-                if (col is MagicaCloth2.MagicaSphereCollider sphere)
+                if (col is MagicaSphereCollider sphere)
                 {
                     sphere.transform.localPosition = a;
                     sphere.transform.localRotation = Quaternion.identity;
                     sphere.SetSize(ra);
                 }
-                else if (col is MagicaCloth2.MagicaCapsuleCollider cap)
+                else if (col is MagicaCapsuleCollider cap)
                 {
                     var dir = (a - b).normalized;
                     float length = Vector3.Distance(a, b) + ra + rb;
@@ -216,7 +216,7 @@ namespace BodyReplacer
         internal static bool Fits(GameObject item, string target, string itemName)
         {
             bool any = false;
-            foreach (var cloth in item.GetComponentsInChildren<MagicaCloth2.MagicaCloth>(true))
+            foreach (var cloth in item.GetComponentsInChildren<MagicaCloth>(true))
             {
                 if (cloth is RuntimeArmorCloth) continue;
                 foreach (var r in cloth.SerializeData.sourceRenderers)
@@ -231,7 +231,7 @@ namespace BodyReplacer
             return any;
         }
 
-        private static void DestroyAll(List<MagicaCloth2.ColliderComponent> set)
+        private static void DestroyAll(List<ColliderComponent> set)
         {
             if (set == null) return;
             foreach (var c in set)
@@ -243,7 +243,7 @@ namespace BodyReplacer
             return "cloth|" + s.name + "|" + ArmorAssets.MeshKey(s.sharedMesh);
         }
 
-        private static bool[] Held(MagicaCloth2.MagicaCloth cloth, SkinnedMeshRenderer s)
+        private static bool[] Held(MagicaCloth cloth, SkinnedMeshRenderer s)
         {
             var mesh = s.sharedMesh;
             var readback = mesh.isReadable ? null : ArmorAutoFit.Readback(mesh);
@@ -320,11 +320,11 @@ namespace BodyReplacer
             return mesh;
         }
 
-        private static List<MagicaCloth2.ColliderComponent> Colliders(GameObject visual, string target)
+        private static List<ColliderComponent> Colliders(GameObject visual, string target)
         {
             if (colliders.TryGetValue(visual, out var list) && list.TrueForAll(c => c)) return list;
             DestroyAll(list);
-            list = new List<MagicaCloth2.ColliderComponent>();
+            list = new List<ColliderComponent>();
             var owner = visual.GetComponentInParent<ZalrotroVisual>();
             var body = owner ? ArmorAssets.BodyOf(owner) : null;
             bool buttFit = !body || !body.sharedMesh || body.sharedMesh.GetBlendShapeIndex("butt_bigger") >= 0;
@@ -360,8 +360,8 @@ namespace BodyReplacer
                 fit.kind = bone.name == "pelvis" || bone.name == "root" ? 1
                     : bone.name == "thigh_l" || bone.name == "thigh_r" ? 2 : 0;
                 fit.buttFit = buttFit;
-                var cap = go.AddComponent<MagicaCloth2.MagicaCapsuleCollider>();
-                cap.direction = MagicaCloth2.MagicaCapsuleCollider.Direction.Y;
+                var cap = go.AddComponent<MagicaCapsuleCollider>();
+                cap.direction = MagicaCapsuleCollider.Direction.Y;
                 cap.SetSize(ra, rb, length);
                 list.Add(cap);
             }
@@ -371,12 +371,12 @@ namespace BodyReplacer
             return list;
         }
 
-        private static void FitColliders(List<MagicaCloth2.ColliderComponent> list, float butt, float muscle)
+        private static void FitColliders(List<ColliderComponent> list, float butt, float muscle)
         {
             foreach (var col in list)
             {
                 if (!col) continue;
-                if (col is MagicaCloth2.MagicaCapsuleCollider cap && col.TryGetComponent(out FitCollider fit))
+                if (col is MagicaCapsuleCollider cap && col.TryGetComponent(out FitCollider fit))
                 {
                     fit.butt = butt;
                     fit.muscle = muscle;
@@ -385,7 +385,7 @@ namespace BodyReplacer
             }
         }
 
-        private static void Place(MagicaCloth2.MagicaCapsuleCollider cap, FitCollider fit)
+        private static void Place(MagicaCapsuleCollider cap, FitCollider fit)
         {
             float extra = ButtExtra(fit);
             float grow = fit.kind == 1 ? 0.000135f * extra : fit.kind == 2 ? 7.7e-05f * extra : 0f;
@@ -471,7 +471,7 @@ namespace BodyReplacer
             var log = FitLog ? new StringBuilder() : null;
             foreach (var col in list)
             {
-                if (!(col is MagicaCloth2.MagicaCapsuleCollider cap) || !col.TryGetComponent(out FitCollider fit)) continue;
+                if (!(col is MagicaCapsuleCollider cap) || !col.TryGetComponent(out FitCollider fit)) continue;
                 var bone = cap.transform.parent;
                 var toBone = bone.worldToLocalMatrix;
                 float extra = ButtExtra(fit);
@@ -509,7 +509,7 @@ namespace BodyReplacer
                     if (along < -0.1f || along > 1.1f) continue;
                     var off = p - (b + Mathf.Clamp01(along) * axis);
                     float dist = off.magnitude;
-                    if (dist < 1e-06f || Vector3.Dot(bone.TransformDirection(off / dist), forward) > SkirtPoseRatio) continue;
+                    if (dist < 1e-06f || Vector3.Dot(bone.TransformDirection(off / dist), forward) > 0.3f) continue;
                     (along >= 0.5f ? nearA : nearB).Add(dist);
                 }
                 float grow = fit.kind == 1 ? 0.000135f * extra : fit.kind == 2 ? 7.7e-05f * extra : 0f;
@@ -547,7 +547,7 @@ namespace BodyReplacer
 
         internal static void BeforeSetupCloth(VisEquipment equipment, GameObject item)
         {
-            foreach (var c in item.GetComponentsInChildren<MagicaCloth2.MagicaCloth>(true))
+            foreach (var c in item.GetComponentsInChildren<MagicaCloth>(true))
             {
                 if (c is RuntimeArmorCloth) continue;
                 foreach (var src in c.SerializeData.sourceRenderers)
@@ -555,26 +555,25 @@ namespace BodyReplacer
             }
             if (!equipment.TryGetComponent(out ZalrotroVisual visual) || !visual.Active
                 || !visual.Visual) return;
-            SkinnedMeshRenderer body = null;
-            body = ArmorAssets.BodyOf(visual);
+            SkinnedMeshRenderer body = ArmorAssets.BodyOf(visual);
             string target = ArmorAssets.TargetOf(visual);
-            if (!body || !ArmorCloth.Fits(item, target, ArmorCloth.AttachingName())) return;
-            var pending = new List<ArmorCloth.Pending>();
-            foreach (var cloth in item.GetComponentsInChildren<MagicaCloth2.MagicaCloth>(true))
+            if (!body || !Fits(item, target, AttachingName())) return;
+            var pending = new List<Pending>();
+            foreach (var cloth in item.GetComponentsInChildren<MagicaCloth>(true))
             {
-                var settings = new MagicaCloth2.ClothSerializeData();
+                var settings = new ClothSerializeData();
                 settings.Import(cloth, false);
                 foreach (SkinnedMeshRenderer s in cloth.SerializeData.sourceRenderers)
                 {
-                    string key = ArmorCloth.Key(s);
+                    string key = Key(s);
                     var refit = ArmorAssets.Get(target, key);
                     Mesh owned = null;
-                    if (!refit) refit = owned = ArmorCloth.WithHeld(
-                        ArmorAutoFit.Made(target, s), ArmorCloth.Held(cloth, s));
-                    float breast = ArmorCloth.Weight(body, "breast_bigger");
-                    float butt = ArmorCloth.Weight(body, "butt_bigger");
-                    float muscle = ArmorCloth.Weight(body, "muscle");
-                    var morphed = ArmorCloth.WithMorphs(refit, breast, butt, muscle);
+                    if (!refit) refit = owned = WithHeld(
+                        ArmorAutoFit.Made(target, s), Held(cloth, s));
+                    float breast = Weight(body, "breast_bigger");
+                    float butt = Weight(body, "butt_bigger");
+                    float muscle = Weight(body, "muscle");
+                    var morphed = WithMorphs(refit, breast, butt, muscle);
                     if (morphed && owned)
                     {
                         UnityEngine.Object.Destroy(owned);
@@ -637,90 +636,89 @@ namespace BodyReplacer
                     cloth.Breast = p.breast;
                     var sd = cloth.SerializeData;
                     sd.Import(p.settings, false);
-                    sd.clothType = MagicaCloth2.ClothProcess.ClothType.MeshCloth;
-                    sd.sourceRenderers = new List<UnityEngine.Renderer> { p.renderer };
-                    sd.paintMode = MagicaCloth2.ClothSerializeData.PaintMode.Manual;
+                    sd.clothType = ClothProcess.ClothType.MeshCloth;
+                    sd.sourceRenderers = new List<Renderer> { p.renderer };
+                    sd.paintMode = ClothSerializeData.PaintMode.Manual;
                     sd.paintMaps.Clear();
                     sd.rootBones.Clear();
-                    sd.radius = new MagicaCloth2.CurveSerializeData(p.draped ? 0.02f
-                        : (p.target == "male" ? ArmorCloth.CapeRadiusMale : ArmorCloth.CapeRadius));
+                    sd.radius = new CurveSerializeData(p.draped ? 0.02f
+                        : (p.target == "male" ? CapeRadiusMale : CapeRadius));
                     var colliders = Colliders(visual.Visual, p.target);
                     FitColliders(colliders, p.butt, p.muscle);
-                    int vanilla = p.target == "male" ? ArmorCloth.CapeVanillaModeMale : ArmorCloth.CapeVanillaMode;
+                    int vanilla = p.target == "male" ? CapeVanillaModeMale : CapeVanillaMode;
                     if (!p.draped && vanilla != 0 && equipment.m_clothColliders.Count > 0)
                     {
-                        colliders = new List<MagicaCloth2.ColliderComponent>(colliders);
+                        colliders = new List<ColliderComponent>(colliders);
                         foreach (var bc in equipment.m_clothColliders)
                             if (bc) { if (vanilla == 1 || (bc.transform.parent && bc.transform.parent.name.EndsWith("Leg"))) colliders.Add(bc); }
                     }
                     sd.colliderCollisionConstraint.colliderList = colliders;
-                    MagicaCloth2.ColliderComponent sit = null, ground = null;
+                    ColliderComponent sit = null, ground = null;
                     if (p.draped)
                     {
-                        sd.animationPoseRatio = ArmorCloth.SitPoseRatio;
-                        sd.inertiaConstraint.worldInertia = ArmorCloth.SkirtPoseRatio;
-                        sd.damping = new MagicaCloth2.CurveSerializeData(0.35f);
+                        sd.animationPoseRatio = SitPoseRatio;
+                        sd.inertiaConstraint.worldInertia = SkirtPoseRatio;
+                        sd.damping = new CurveSerializeData(0.35f);
                         sd.motionConstraint.useMaxDistance = true;
                         sd.motionConstraint.maxDistance
-                            = new MagicaCloth2.CurveSerializeData(ArmorCloth.SitMaxDistance);
-                        sd.motionConstraint.useBackstop = ArmorCloth.SitBackstop;
-                        sd.motionConstraint.backstopRadius = ArmorCloth.SitBackstopRadius;
+                            = new CurveSerializeData(SitMaxDistance);
+                        sd.motionConstraint.useBackstop = SitBackstop;
+                        sd.motionConstraint.backstopRadius = SitBackstopRadius;
                         sd.motionConstraint.backstopDistance
-                            = new MagicaCloth2.CurveSerializeData(ArmorCloth.SitBackstopDistance);
+                            = new CurveSerializeData(SitBackstopDistance);
                         sd.angleRestorationConstraint.stiffness
-                            = new MagicaCloth2.CurveSerializeData(ArmorCloth.SitRestoration, 1f, 0.0597f, true);
-                        if (ArmorCloth.SitSeat != 0)
+                            = new CurveSerializeData(SitRestoration, 1f, 0.0597f, true);
+                        if (SitSeat != 0)
                         {
                             var seatObj = new GameObject("zalrotro_seat");
                             seatObj.transform.SetParent(visual.Visual.transform, false);
                             ClothOwned.Add(child, seatObj);
-                            if (ArmorCloth.SitSeat == 1)
+                            if (SitSeat == 1)
                             {
-                                var seat = seatObj.AddComponent<MagicaCloth2.MagicaPlaneCollider>();
-                                sit = seat;
+                                sit = seatObj.AddComponent<MagicaPlaneCollider>();
                             }
                             else
                             {
-                                var seat = seatObj.AddComponent<MagicaCloth2.MagicaCapsuleCollider>();
-                                seat.direction = MagicaCloth2.MagicaCapsuleCollider.Direction.Y;
-                                seat.SetSize(ArmorCloth.SitSeatRadius, ArmorCloth.SitSeatRadius,
-                                    ArmorCloth.SitSeatLength);
+                                var seat = seatObj.AddComponent<MagicaCapsuleCollider>();
+                                seat.direction = MagicaCapsuleCollider.Direction.Y;
+                                seat.SetSize(SitSeatRadius, SitSeatRadius,
+                                    SitSeatLength);
                                 sit = seat;
                             }
-                            colliders = new List<MagicaCloth2.ColliderComponent>(colliders) { sit };
+                            colliders = new List<ColliderComponent>(colliders) { sit };
                         }
                         sd.colliderCollisionConstraint.colliderList = colliders;
-                        var sit_fit = SitColliderSet(visual.Visual, p.target, p.butt);
-                        if (sit_fit.Count > 0)
+                        var sitFit = SitColliderSet(visual.Visual, p.target, p.butt);
+                        if (sitFit.Count > 0)
                         {
-                            colliders = new System.Collections.Generic.List<MagicaCloth2.ColliderComponent>(colliders);
-                            colliders.AddRange(sit_fit);
+                            colliders = new List<ColliderComponent>(colliders);
+                            colliders.AddRange(sitFit);
                             sd.colliderCollisionConstraint.colliderList = colliders;
                         }
                         sd.colliderCollisionConstraint.mode
-                            = MagicaCloth2.ColliderCollisionConstraint.Mode.Edge;
-                        sd.colliderCollisionConstraint.friction = ArmorCloth.SitFriction;
-                        if (ArmorCloth.SitGround)
+                            = ColliderCollisionConstraint.Mode.Edge;
+                        sd.colliderCollisionConstraint.friction = SitFriction;
+                        if (SitGround)
                         {
                             var gnd = new GameObject("zalrotro_sit_ground");
                             gnd.transform.SetParent(visual.Visual.transform, false);
                             ClothOwned.Add(child, gnd);
-                            gnd.transform.position += UnityEngine.Vector3.down * 100f;
-                            var floor = gnd.AddComponent<MagicaCloth2.MagicaPlaneCollider>();
+                            gnd.transform.position += Vector3.down * 100f;
+                            var floor = gnd.AddComponent<MagicaPlaneCollider>();
                             ground = floor;
-                            colliders = new List<MagicaCloth2.ColliderComponent>(colliders) { floor };
+                            colliders = new List<ColliderComponent>(colliders) { floor };
                             sd.colliderCollisionConstraint.colliderList = colliders;
                         }
                         if (ArmorDrape.DebugLog)
                             BodyReplacerMod.Log.LogDebug($"sit cloth: imported gravity {sd.gravity}, "
                                 + $"distance stiffness {sd.distanceConstraint.stiffness.value}, "
                                 + $"pose ratio {sd.animationPoseRatio}");
-                        if (ArmorCloth.SitGravity >= 0f) sd.gravity = ArmorCloth.SitGravity;
-                        if (ArmorCloth.SitStretch >= 0f)
+                        if (SitGravity >= 0f) sd.gravity = SitGravity;
+                        if (SitStretch >= 0f)
                             sd.distanceConstraint.stiffness
-                                = new MagicaCloth2.CurveSerializeData(ArmorCloth.SitStretch);
+                                = new CurveSerializeData(SitStretch);
                     }
-                    sd.inertiaConstraint.teleportMode = MagicaCloth2.InertiaConstraint.TeleportMode.Reset;
+                    sd.inertiaConstraint.teleportMode = InertiaConstraint.TeleportMode.Reset;
                     sd.inertiaConstraint.teleportDistance = 2f;
                     uv2 = p.renderer.sharedMesh.uv2;
                     var attrs = new MagicaCloth2.VertexAttribute[p.renderer.sharedMesh.vertexCount];
@@ -748,8 +746,8 @@ namespace BodyReplacer
                         }
                         if (p.target != "male")
                         {
-                            cloth.Radius = ArmorCloth.CapeRadius;
-                            cloth.CrouchRadius = ArmorCloth.CapeCrouchRadius;
+                            cloth.Radius = CapeRadius;
+                            cloth.CrouchRadius = CapeCrouchRadius;
                             if (pl)
                             {
                                 var pose = pl.GetComponent<CapePoseSync>()
@@ -760,7 +758,7 @@ namespace BodyReplacer
                         }
                     }
                 }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     BodyReplacerMod.Log.LogWarning(
                         "Cape cloth unavailable on the Zalrotro body ("

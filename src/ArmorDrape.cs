@@ -148,13 +148,13 @@ internal sealed class ArmorDrape : MonoBehaviour
             (thigh1, knee1, 1),
         };
 
-        foreach (var (ti, ki, side_) in pairs)
+        foreach (var (ti, ki, side) in pairs)
         {
             var thigh = a.bones[ti];
             var knee = a.bones[ki];
 
             var helper = new GameObject(
-                "zalrotro_skirt_hang_" + (side_ == 0 ? "l" : "r"));
+                "zalrotro_skirt_hang_" + (side == 0 ? "l" : "r"));
             helper.transform.SetParent(thigh.parent, false);
 
             // The thigh's rest rotation relative to the parent frame.
@@ -172,7 +172,7 @@ internal sealed class ArmorDrape : MonoBehaviour
             helper.transform.localPosition = thigh.localPosition;
             helper.transform.localRotation = comp.sides[comp.sides.Count - 1].rest;
 
-            bones[a.bones.Length + side_] = helper.transform;
+            bones[a.bones.Length + side] = helper.transform;
         }
 
         Active.Add(comp);
@@ -184,12 +184,12 @@ internal sealed class ArmorDrape : MonoBehaviour
     // or this thigh raised alone, whichever is higher.
     private static float Flex(float own, float other, float moving)
     {
-        float omin = Mathf.Min(own, other) * Mathf.Rad2Deg;
-        float own1 = own * Mathf.Rad2Deg;
+        float bothDeg = Mathf.Min(own, other) * Mathf.Rad2Deg;
+        float ownDeg = own * Mathf.Rad2Deg;
         return Mathf.Max(
-            Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(BothStart, BothFull, omin))
+            Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(BothStart, BothFull, bothDeg))
                 * (1f - moving),
-            Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(OneStart, OneFull, own1)));
+            Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(OneStart, OneFull, ownDeg)));
     }
 
     // Pitch is measured from -up toward fwd, spread is the sideways swing
@@ -233,8 +233,8 @@ internal sealed class ArmorDrape : MonoBehaviour
             moving = Mathf.InverseLerp(SneakStill, SneakWalk,
                 new Vector2(pv.x, pv.z).magnitude);
         }
-        float fold  = live ? Flex(sides[0].lift, sides[1].lift, moving) : 0f;
-        float foldo = live ? Flex(sides[1].lift, sides[0].lift, moving) : 0f;
+        float foldL = live ? Flex(sides[0].lift, sides[1].lift, moving) : 0f;
+        float foldR = live ? Flex(sides[1].lift, sides[0].lift, moving) : 0f;
 
         float lie = 0f;
         if (live && sides[0].thigh && sides[1].thigh)
@@ -273,7 +273,7 @@ internal sealed class ArmorDrape : MonoBehaviour
             Angles(ds, out _, out float sr1);
             float f = s.lift;
 
-            float fa = Mathf.Max(i == 0 ? fold : foldo, lie);
+            float fa = Mathf.Max(i == 0 ? foldL : foldR, lie);
             Vector3 dd = par.InverseTransformDirection(Vector3.down);
             Angles(dd, out float pr, out _);
 
@@ -290,8 +290,8 @@ internal sealed class ArmorDrape : MonoBehaviour
                 Quaternion.FromToRotation(s.axis0, aim.normalized) * s.rest;
         }
 
-        if (live) SitCloth(Mathf.Max(Mathf.Max(fold, foldo), lie),
-            lie > Mathf.Max(fold, foldo));
+        if (live) SitCloth(Mathf.Max(Mathf.Max(foldL, foldR), lie),
+            lie > Mathf.Max(foldL, foldR));
 
         if (live && DebugLog && Time.time > nextLog)
         {
@@ -299,7 +299,7 @@ internal sealed class ArmorDrape : MonoBehaviour
             BodyReplacerMod.Log.LogDebug(
                 $"sit cloth flex: lift L {sides[0].lift * Mathf.Rad2Deg:F0} " +
                 $"R {sides[1].lift * Mathf.Rad2Deg:F0} deg, " +
-                $"follow {fold:F2}/{foldo:F2}, lie {lie:F2}, " +
+                $"follow {foldL:F2}/{foldR:F2}, lie {lie:F2}, " +
                 $"blend {blend:F2}, cloth {cloth && cloth.enabled}");
         }
     }
@@ -437,7 +437,7 @@ internal sealed class ArmorDrape : MonoBehaviour
 
             cloth.blendWeightProperty = blend;
 
-            if (seat && sides.Count == 2 && sides[0].thigh && seat != null)
+            if (seat && sides.Count == 2 && sides[0].thigh)
             {
                 // Between the hips; only placed under them while attached or
                 // emoting, otherwise moved out of the way.

@@ -116,7 +116,7 @@ namespace BodyReplacer
             }
 
             helmetLaidOut = allowed;
-            float y = 58f;
+            float y = Pad + TitleHeight + Gap;
             int n = 0;
             foreach (Slot slot in slots)
             {

@@ -166,22 +166,22 @@ public sealed class ZalrotroArmor : MonoBehaviour {
             if (!p.renderer.TryGetComponent(out baked)) {
                 continue;
             }
-            bool e = Off(baked.Breast, morphWeights[0]) || Off(baked.Butt, morphWeights[2])
+            bool moved = Off(baked.Breast, morphWeights[0]) || Off(baked.Butt, morphWeights[2])
                 || Off(baked.Muscle, morphWeights[3]);
-            if (!e) {
+            if (!moved) {
                 continue;
             }
             Transform owner = p.renderer.transform;
             // Clearing the slot's hash makes the game equip the item again.
-            if (gs(ShoulderItems.Invoke(ve), owner)) {
+            if (Holds(ShoulderItems.Invoke(ve), owner)) {
                 ShoulderHash.Invoke(ve) = 0;
                 return;
             }
-            if (gs(ChestItems.Invoke(ve), owner)) {
+            if (Holds(ChestItems.Invoke(ve), owner)) {
                 ChestHash.Invoke(ve) = 0;
                 return;
             }
-            if (gs(LegItems.Invoke(ve), owner)) {
+            if (Holds(LegItems.Invoke(ve), owner)) {
                 LegHash.Invoke(ve) = 0;
                 return;
             }
@@ -189,7 +189,7 @@ public sealed class ZalrotroArmor : MonoBehaviour {
         }
     }
 
-    internal static bool gs(List<GameObject> items, Transform transform) {
+    internal static bool Holds(List<GameObject> items, Transform transform) {
         if (items != null) {
             foreach (GameObject g in items) {
                 if (g && transform.IsChildOf(g.transform)) {
@@ -271,32 +271,32 @@ public sealed class ZalrotroArmor : MonoBehaviour {
         }
 
         target = ArmorAssets.TargetOf(visual);
-        Transform eModel = visual.Visual.transform;
+        Transform model = visual.Visual.transform;
         bool reattach = false;
         int toggles = ArmorAutoFit.Toggles;
-        bool chestVisible = Handle(ChestItems.Invoke(ve), ItemName(ChestHash.Invoke(ve)), eModel, ref reattach);
+        bool chestVisible = Handle(ChestItems.Invoke(ve), ItemName(ChestHash.Invoke(ve)), model, ref reattach);
         if (reattach && reattached.Add("chest|" + ChestHash.Invoke(ve) + "|" + toggles)) {
             ChestHash.Invoke(ve) = 0;
         }
 
         reattach = false;
-        bool legsVisible = Handle(LegItems.Invoke(ve), ItemName(LegHash.Invoke(ve)), eModel, ref reattach);
+        bool legsVisible = Handle(LegItems.Invoke(ve), ItemName(LegHash.Invoke(ve)), model, ref reattach);
         if (reattach && reattached.Add("legs|" + LegHash.Invoke(ve) + "|" + toggles)) {
             LegHash.Invoke(ve) = 0;
         }
 
         reattach = false;
-        Handle(ShoulderItems.Invoke(ve), ItemName(ShoulderHash.Invoke(ve)), eModel, ref reattach);
+        Handle(ShoulderItems.Invoke(ve), ItemName(ShoulderHash.Invoke(ve)), model, ref reattach);
         if (reattach && reattached.Add("shoulder|" + ShoulderHash.Invoke(ve) + "|" + toggles)) {
             ShoulderHash.Invoke(ve) = 0;
         }
 
         reattach = false;
-        Handle(UtilityItems.Invoke(ve), ItemName(UtilityHash.Invoke(ve)), eModel, ref reattach);
-        Handle(TrinketItems.Invoke(ve), ItemName(TrinketHash.Invoke(ve)), eModel, ref reattach);
+        Handle(UtilityItems.Invoke(ve), ItemName(UtilityHash.Invoke(ve)), model, ref reattach);
+        Handle(TrinketItems.Invoke(ve), ItemName(TrinketHash.Invoke(ve)), model, ref reattach);
         GameObject helmet = HelmetItem.Invoke(ve);
         if (helmet && !helmetsHidden) {
-            Handle(new List<GameObject> { helmet }, ItemName(HelmetHash.Invoke(ve)), eModel, ref reattach, ve.m_helmet);
+            Handle(new List<GameObject> { helmet }, ItemName(HelmetHash.Invoke(ve)), model, ref reattach, ve.m_helmet);
         } else if (helmet) {
             foreach (Renderer r in helmet.GetComponentsInChildren<Renderer>(true)) {
                 pieces.Add(new Piece { renderer = r, hidden = r.enabled, key = "helmet|" + r.name });
@@ -320,8 +320,7 @@ public sealed class ZalrotroArmor : MonoBehaviour {
         }
 
         ShowShoes(legsCovered ? ArmorAssets.Get(target, "shoes|" + RefitName(ItemName(LegHash.Invoke(ve)))) : null);
-        bool bearTopNow = !chestLayerOff;
-        bool topOn = ShowTop(bearTopNow ? ArmorAssets.Get(target, "top|" + chestName) : null,
+        bool topOn = ShowTop(!chestLayerOff ? ArmorAssets.Get(target, "top|" + chestName) : null,
             ChestItems.Invoke(ve), ArmorAssets.GetTexture(target, "toptex|" + chestName));
         if (topOn && chestName == "ArmorBerserkerChest") {
             chestCovered = false;
@@ -364,8 +363,7 @@ public sealed class ZalrotroArmor : MonoBehaviour {
     /// Strips an FW_ or SP_ prefix, so a copied item uses the refits of the armour it copies.
     /// </summary>
     private static string RefitName(string item) {
-        const string fw = "FW_";
-        if (item.Length > 3 && (item.StartsWith(fw, StringComparison.Ordinal) || item.StartsWith("SP_", StringComparison.Ordinal))) {
+        if (item.Length > 3 && (item.StartsWith("FW_", StringComparison.Ordinal) || item.StartsWith("SP_", StringComparison.Ordinal))) {
             return item.Substring(3);
         }
 
@@ -373,7 +371,7 @@ public sealed class ZalrotroArmor : MonoBehaviour {
     }
 
     /// <summary>
-    /// Refits every renderer an armour item puts on the Valkyrie. Anything it could not
+    /// Refits every renderer an armour item puts on the Zalrotro body. Anything it could not
     /// refit is hidden rather than left floating somewhere the Zalrotro's mesh does not go.
     /// <paramref name="reattach"/> is set when the item should be equipped again.
     /// </summary>
@@ -412,64 +410,64 @@ public sealed class ZalrotroArmor : MonoBehaviour {
                         any = true;
                     }
                 } else {
-                    Mesh chest = null;
+                    Mesh refit = null;
                     SkinnedMeshRenderer skin = renderer as SkinnedMeshRenderer;
                     if (skin != null && skin.sharedMesh && body) {
                         piece.key = "skin|" + shape + "|" + skin.name + "|" + ArmorAssets.MeshKey(skin.sharedMesh);
-                        chest = ArmorAssets.Get(target, piece.key);
+                        refit = ArmorAssets.Get(target, piece.key);
                         // A helmet mesh without bind poses is fitted as a rigid piece.
-                        bool levelPlate = chest == null && helmetSocket != null && skin.sharedMesh.bindposes.Length == 0;
-                        if (chest == null && ArmorAutoFit.Allowed(item)) {
-                            chest = levelPlate ? ArmorAutoFit.FitRigid(target, skin, skin.sharedMesh, helmetSocket, body) : ArmorAutoFit.Fit(target, skin, body);
+                        bool rigid = refit == null && helmetSocket != null && skin.sharedMesh.bindposes.Length == 0;
+                        if (refit == null && ArmorAutoFit.Allowed(item)) {
+                            refit = rigid ? ArmorAutoFit.FitRigid(target, skin, skin.sharedMesh, helmetSocket, body) : ArmorAutoFit.Fit(target, skin, body);
                         }
 
-                        if (chest != null && ArmorCloth.Fits(instance, target, item)) {
+                        if (refit != null && ArmorCloth.Fits(instance, target, item)) {
                             reattach = true;
                         }
 
-                        if (chest != null && levelPlate) {
+                        if (refit != null && rigid) {
                             piece.swapped = true;
                             piece.mesh = skin.sharedMesh;
                             piece.bones = skin.bones;
                             piece.root = skin.rootBone;
                             piece.offscreen = skin.updateWhenOffscreen;
-                            skin.sharedMesh = chest;
-                        } else if (chest != null) {
+                            skin.sharedMesh = refit;
+                        } else if (refit != null) {
                             piece.swapped = true;
                             piece.mesh = skin.sharedMesh;
                             piece.bones = skin.bones;
                             piece.root = skin.rootBone;
                             piece.offscreen = skin.updateWhenOffscreen;
-                            skin.sharedMesh = chest;
+                            skin.sharedMesh = refit;
                             skin.bones = body.bones;
                             skin.rootBone = body.rootBone;
                             skin.updateWhenOffscreen = true;
 
-                            piece.morph = Array.ConvertAll(Morphs, (string m) => chest.GetBlendShapeIndex(m));
+                            piece.morph = Array.ConvertAll(Morphs, (string m) => refit.GetBlendShapeIndex(m));
                             if (shape == VileboneChest) {
                                 piece.morph[1] = -1;
                             }
 
                             // A refit with more submeshes than the renderer has materials gets
                             // masked materials for the extra slots.
-                            if (chest.subMeshCount > skin.sharedMaterials.Length && skin.sharedMaterial) {
+                            if (refit.subMeshCount > skin.sharedMaterials.Length && skin.sharedMaterial) {
                                 piece.materials = skin.sharedMaterials;
-                                skin.sharedMaterials = ArmorMask.Materials(skin.sharedMaterial, chest.subMeshCount);
+                                skin.sharedMaterials = ArmorMask.Materials(skin.sharedMaterial, refit.subMeshCount);
                                 piece.mask = skin.sharedMaterials[1];
                             }
                         }
                     } else if (renderer is MeshRenderer && renderer.TryGetComponent(out meshFilter) && meshFilter.sharedMesh) {
                         piece.key = "rigid|" + shape + "|" + r + "|" + ArmorAssets.MeshKey(meshFilter.sharedMesh);
-                        chest = ArmorAssets.Get(target, piece.key);
-                        if (chest == null && ArmorAutoFit.Allowed(item) && helmetSocket && body) {
-                            chest = ArmorAutoFit.FitRigid(target, renderer, meshFilter.sharedMesh, helmetSocket, body);
+                        refit = ArmorAssets.Get(target, piece.key);
+                        if (refit == null && ArmorAutoFit.Allowed(item) && helmetSocket && body) {
+                            refit = ArmorAutoFit.FitRigid(target, renderer, meshFilter.sharedMesh, helmetSocket, body);
                         }
 
-                        if (chest != null) {
+                        if (refit != null) {
                             piece.swapped = true;
                             piece.filter = meshFilter;
                             piece.mesh = meshFilter.sharedMesh;
-                            meshFilter.sharedMesh = chest;
+                            meshFilter.sharedMesh = refit;
                         }
                     } else {
                         piece.key = "other|" + item + "|" + r + "|" + renderer.GetType().Name;
@@ -530,7 +528,7 @@ public sealed class ZalrotroArmor : MonoBehaviour {
         if (layer == null) {
             layer = new Material(ArmorAssets.PaintShader) {
                 name = "zalrotro_armor_paint" + prefix,
-                renderQueue = 2503
+                renderQueue = ZalrotroTattoos.PaintQueue
             };
         }
 
@@ -538,7 +536,7 @@ public sealed class ZalrotroArmor : MonoBehaviour {
 
         // The item's authored cover mask gates the paint band; an item without one paints in full.
         Texture2D cover = ArmorAssets.GetTexture(target, "cover|" + item.name + "|" + prefix);
-        layer.SetTexture("_CoverMask", cover ? (Texture)cover : Texture2D.whiteTexture);
+        layer.SetTexture("_CoverMask", cover ? cover : Texture2D.whiteTexture);
 
         // The item's own normal and metal maps for this layer.
         layer.SetTexture("_BumpMap", material.HasProperty(prefix + "BumpMap") && material.GetTexture(prefix + "BumpMap") ? material.GetTexture(prefix + "BumpMap") : null);
@@ -741,9 +739,8 @@ public sealed class ZalrotroArmor : MonoBehaviour {
             };
         }
 
-        Material overlay = legsLayer;
-        foreach (string p in new[] { "_MainTex", "_BumpMap", "_MetalMap" }) {
-            shoeLayer.SetTexture(p, overlay.GetTexture(p));
+        foreach (string property in new[] { "_MainTex", "_BumpMap", "_MetalMap" }) {
+            shoeLayer.SetTexture(property, legsLayer.GetTexture(property));
         }
 
         shoes.sharedMesh = mesh;
@@ -776,11 +773,11 @@ public sealed class ZalrotroArmor : MonoBehaviour {
                 continue;
             }
 
-            var target = p.renderer as SkinnedMeshRenderer;
-            if (target != null && target) {
+            var skin = p.renderer as SkinnedMeshRenderer;
+            if (skin != null && skin) {
                 for (int i = 0; i < p.morph.Length; i++) {
                     if (p.morph[i] >= 0) {
-                        target.SetBlendShapeWeight(p.morph[i], morphWeights[i]);
+                        skin.SetBlendShapeWeight(p.morph[i], morphWeights[i]);
                     }
                 }
             }
