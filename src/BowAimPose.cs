@@ -60,15 +60,15 @@ namespace BodyReplacer
                 prefab = item.m_dropPrefab.name;
             }
 
-            var a = item.m_shared.m_attack;
+            var attack = item.m_shared.m_attack;
             var origin = owner.transform;
-            if (!string.IsNullOrEmpty(a.m_attackOriginJoint))
+            if (!string.IsNullOrEmpty(attack.m_attackOriginJoint))
             {
                 var root = owner.GetVisual();
                 if (!root) return;
-                if (joint != a.m_attackOriginJoint || jointRoot != root.transform || !jointTransform)
+                if (joint != attack.m_attackOriginJoint || jointRoot != root.transform || !jointTransform)
                 {
-                    joint = a.m_attackOriginJoint;
+                    joint = attack.m_attackOriginJoint;
                     jointRoot = root.transform;
                     jointTransform = Utils.FindChild(root.transform, joint, Utils.IterativeSearchType.DepthFirst);
                 }
@@ -77,13 +77,13 @@ namespace BodyReplacer
             if (!origin) return;
 
             var projectileSpawn = origin.position
-                + owner.transform.up * a.m_attackHeight
-                + owner.transform.forward * a.m_attackRange
-                + owner.transform.right * a.m_attackOffset;
+                + owner.transform.up * attack.m_attackHeight
+                + owner.transform.forward * attack.m_attackRange
+                + owner.transform.right * attack.m_attackOffset;
 
             var natural = owner.GetAimDir(projectileSpawn).normalized; // the crosshair line
-            if (a.m_launchAngle != 0f)
-                natural = Quaternion.AngleAxis(a.m_launchAngle,
+            if (attack.m_launchAngle != 0f)
+                natural = Quaternion.AngleAxis(attack.m_launchAngle,
                         Vector3.Cross(Vector3.up, natural)) * natural;  // forward angle, about the horizontal
 
             var gripNow = hand.TransformPoint(gripPosition);

@@ -50,16 +50,16 @@ namespace BodyReplacer
             // Finger poses are taken from the left hand's own bow pose where it has one, otherwise
             // mapped from the female rig's rest pose onto this one.
             var zalrotro = GripData.Left;
-            var rig = GripData.Hers(left: true);
-            var fg = zalrotro.Frame;
-            wrist = zalrotro.Offset * (fg * WristDelta * Quaternion.Inverse(fg));
+            var hers = GripData.Hers(left: true);
+            var frame = zalrotro.Frame;
+            wrist = zalrotro.Offset * (frame * WristDelta * Quaternion.Inverse(frame));
             pose = new Quaternion[Names.Length];
             for (int i = 0; i < Names.Length; i++)
             {
                 int e = System.Array.IndexOf(zalrotro.Names, Names[i]);
-                int h = System.Array.IndexOf(rig.Names, Names[i]);
+                int h = System.Array.IndexOf(hers.Names, Names[i]);
                 pose[i] = zalrotro.BowPose != null && e >= 0 ? zalrotro.BowPose[e]
-                    : e >= 0 && h >= 0 ? zalrotro.Rest[e] * (Quaternion.Inverse(rig.Rest[h]) * Pose[i])
+                    : e >= 0 && h >= 0 ? zalrotro.Rest[e] * (Quaternion.Inverse(hers.Rest[h]) * Pose[i])
                     : Pose[i];
             }
         }

@@ -34,7 +34,7 @@ namespace BodyReplacer
         float support;                      // the supporting arm's progression, 0 wandering free, 1 at the off-hand grip
         readonly Vector3 palmLocal;         // the palm's centre, in the wrist's own frame
         Quaternion followedUpper, followedLower, followedHand;  // the chain's rotations as Retarget read them this frame
-        readonly System.Nullable<Vector3> seat;              // the side's authored wrist seat, null when it has none
+        readonly Vector3? seat;             // the side's authored wrist seat, null when it has none
         Vector3 nativeSocket;               // where the native hand holds the item
         bool socketKnown;                   // a native socket position has been given
         Vector3 supportPole;                // the elbow bend an engaged support arm settled on last frame, body space
@@ -160,24 +160,24 @@ namespace BodyReplacer
 
             Vector3 eu = upper.position, el = lower.position, ew = hand.position;
             Vector3 nu = nativeUpper.position, nl = nativeLower.position, nw = nativeHand.position;
-            float ourLength = Vector3.Distance(eu, el), ourFore = Vector3.Distance(el, ew);
+            float ourUpper = Vector3.Distance(eu, el), ourFore = Vector3.Distance(el, ew);
             float nativeLength = Vector3.Distance(nu, nl) + Vector3.Distance(nl, nw);
-            if (ourLength < 0.0001f || ourFore < 0.0001f || nativeLength < 0.0001f) return;
+            if (ourUpper < 0.0001f || ourFore < 0.0001f || nativeLength < 0.0001f) return;
 
             // The holding hand's rotation, eased onto the envelope's grip offset.
-            Quaternion spread = holding ? hand.rotation * Quaternion.Slerp(Quaternion.identity, envelope.Offset, weight) : hand.rotation;
+            Quaternion handRotation = holding ? hand.rotation * Quaternion.Slerp(Quaternion.identity, envelope.Offset, weight) : hand.rotation;
             Vector3 corrective = goal.HasValue ? Vector3.zero : BodyCorrection(body, eu, nu, nw, nativeLength, lateral);
             correction = Vector3.Lerp(correction, corrective, 1 - Mathf.Exp(-dt / CorrectionTau));
-            Vector3 intended = goal ?? eu + (nw - nu) * ((ourLength + ourFore) / nativeLength) + correction;
+            Vector3 intended = goal ?? eu + (nw - nu) * ((ourUpper + ourFore) / nativeLength) + correction;
             Vector3 push = Vector3.zero;
             if (item != null && head != null && shape != null && goal == null)
             {
-                Vector3 item0 = intended + spread * Vector3.Scale(hand.lossyScale, item.Position);
-                Vector3 surface = item0 + spread * item.Rotation * item.Tip;
+                Vector3 item0 = intended + handRotation * Vector3.Scale(hand.lossyScale, item.Position);
+                Vector3 surface = item0 + handRotation * item.Rotation * item.Tip;
                 // Solve from the carried item instead of from the hand itself.
                 // Pushing the hand and then fitting the arm to it solves the
                 // wrong target for the object actually rendered in the player's grasp.
-                push = GripClearance.Push(head, shape, item0 - (surface - item0) * ClearOut, surface);
+                push = GripClearance.Push(head, shape, item0 - (surface - item0) * GripClearance.GripEnd, surface);
             }
             // Pushing clear of the head is quick; easing back toward the goal is the slower part.
             clear = Vector3.Lerp(clear, push, 1 - Mathf.Exp(-dt / (push.sqrMagnitude > clear.sqrMagnitude ? ClearIn : ClearOut)));
@@ -186,7 +186,7 @@ namespace BodyReplacer
             Vector3 wrist = target - eu;
             if (wrist.sqrMagnitude < 1e-10f) return;
             Vector3 direction = wrist.normalized;
-            float hold = Mathf.Clamp(wrist.magnitude, Mathf.Abs(ourLength - ourFore) + 0.0001f, ourLength + ourFore - 0.0001f);   // the arm stops a fraction short of a straight line
+            float reach = Mathf.Clamp(wrist.magnitude, Mathf.Abs(ourUpper - ourFore) + 0.0001f, ourUpper + ourFore - 0.0001f);   // the arm stops a fraction short of a straight line
 
             // The elbow bends toward where the native arm's elbow stands, else toward our own.
             Vector3 pole = Vector3.ProjectOnPlane(nl - nu, direction);
@@ -194,8 +194,8 @@ namespace BodyReplacer
             if (pole.sqrMagnitude < 1e-10f) return;
             pole.Normalize();
 
-            GripArmSolver.Bend(upper, lower, hand, ourLength, ourFore, direction, hold, pole);
-            if (!carry) hand.rotation = spread;
+            GripArmSolver.Bend(upper, lower, hand, ourUpper, ourFore, direction, reach, pole);
+            if (!carry) hand.rotation = handRotation;
             Shift = Vector3.Distance(ew, hand.position);
         }
 
@@ -296,13 +296,13 @@ namespace BodyReplacer
             if (support <= 0) { supportPole = Vector3.zero; return; }
 
             Vector3 eu = upper.position, el = lower.position, ew = hand.position;
-            float ourLength = Vector3.Distance(eu, el), ourFore = Vector3.Distance(el, ew);
-            if (ourLength < 0.0001f || ourFore < 0.0001f) return;
+            float ourUpper = Vector3.Distance(eu, el), ourFore = Vector3.Distance(el, ew);
+            if (ourUpper < 0.0001f || ourFore < 0.0001f) return;
 
             Vector3 wrist = Vector3.Lerp(ew, goal, support) - eu;
             if (wrist.sqrMagnitude < 1e-10f) return;
             Vector3 direction = wrist.normalized;
-            float hold = Mathf.Clamp(wrist.magnitude, Mathf.Abs(ourLength - ourFore) + 0.0001f, (ourLength + ourFore) * ReachShare);
+            float reach = Mathf.Clamp(wrist.magnitude, Mathf.Abs(ourUpper - ourFore) + 0.0001f, (ourUpper + ourFore) * ReachShare);
 
             // The elbow's standing, where the native arm holds it: a bend settled on
             // eases toward it each frame, and holds when the native arm leaves no
@@ -316,7 +316,7 @@ namespace BodyReplacer
             pole.Normalize();
             supportPole = Quaternion.Inverse(parent) * pole;
 
-            GripArmSolver.Bend(upper, lower, hand, ourLength, ourFore, direction, hold, pole);
+            GripArmSolver.Bend(upper, lower, hand, ourUpper, ourFore, direction, reach, pole);
             hand.rotation = Quaternion.Slerp(hand.rotation, rotation, support);
             Shift = Vector3.Distance(ew, hand.position);
         }

@@ -10,11 +10,11 @@ namespace BodyReplacer
         internal static void Solve(Transform upper, Transform lower, Transform hand, Vector3 goal, Quaternion rotation)
         {
             Vector3 eu = upper.position, el = lower.position;
-            float ourLength = Vector3.Distance(eu, el), ourFore = Vector3.Distance(el, hand.position);
+            float ourUpper = Vector3.Distance(eu, el), ourFore = Vector3.Distance(el, hand.position);
             Vector3 wrist = goal - eu;
-            if (ourLength < 0.0001f || ourFore < 0.0001f || wrist.sqrMagnitude < 1e-10f) return;
+            if (ourUpper < 0.0001f || ourFore < 0.0001f || wrist.sqrMagnitude < 1e-10f) return;
 
-            float reach = Mathf.Clamp(wrist.magnitude, Mathf.Abs(ourLength - ourFore) + 0.0001f, ourLength + ourFore - 0.0001f);
+            float reach = Mathf.Clamp(wrist.magnitude, Mathf.Abs(ourUpper - ourFore) + 0.0001f, ourUpper + ourFore - 0.0001f);
             Vector3 direction = wrist.normalized;
 
             Vector3 pole = Vector3.ProjectOnPlane(el - eu, direction);
@@ -22,7 +22,7 @@ namespace BodyReplacer
             if (pole.sqrMagnitude < 1e-8f) pole = Vector3.ProjectOnPlane(upper.right, direction);
             pole.Normalize();
 
-            Bend(upper, lower, hand, ourLength, ourFore, direction, reach, pole);
+            Bend(upper, lower, hand, ourUpper, ourFore, direction, reach, pole);
             hand.rotation = rotation;
         }
 

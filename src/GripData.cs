@@ -66,8 +66,8 @@ public static class GripData
     public static Vector3? Seat(bool left)
     {
         string name = left ? "LeftTorch" : "OneHanded";
-        return Classes.TryGetValue(name, out GripClass torch)
-            ? FromClass(name, torch, "", torch.DefaultRadius).Position : null;
+        return Classes.TryGetValue(name, out GripClass gripClass)
+            ? FromClass(name, gripClass, "", gripClass.DefaultRadius).Position : null;
     }
     private sealed class GripClass
     {
@@ -111,10 +111,10 @@ public static class GripData
         public SupportGrip Support;
     }
 
-    private static readonly HarmonyLib.AccessTools.FieldRef<VisEquipment, int> RightHash =
-        HarmonyLib.AccessTools.FieldRefAccess<VisEquipment, int>("m_currentRightItemHash");
-    private static readonly HarmonyLib.AccessTools.FieldRef<VisEquipment, int> LeftHash =
-        HarmonyLib.AccessTools.FieldRefAccess<VisEquipment, int>("m_currentLeftItemHash");
+    private static readonly AccessTools.FieldRef<VisEquipment, int> RightHash =
+        AccessTools.FieldRefAccess<VisEquipment, int>("m_currentRightItemHash");
+    private static readonly AccessTools.FieldRef<VisEquipment, int> LeftHash =
+        AccessTools.FieldRefAccess<VisEquipment, int>("m_currentLeftItemHash");
     // Items rebuilt from an equipment hash, cached by that hash.
     private static readonly Dictionary<int, ItemDrop.ItemData> Shown = new();
 

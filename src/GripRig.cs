@@ -52,22 +52,22 @@ namespace BodyReplacer
         /// Which way round the support hand faces along the support axis.
         internal int SupportSign { get; private set; } = 1;
 
-        internal GripRig(Dictionary<string, Transform> dictionary, Dictionary<string, Transform> native)
+        internal GripRig(Dictionary<string, Transform> zalrotro, Dictionary<string, Transform> native)
         {
-            right = new GripArm(dictionary, native, "r", "Right");
-            left = new GripArm(dictionary, native, "l", "Left");
-            foreach ((int j, string toe) in new (int, string)[] { (0, "Right"), (1, "Left") })
+            right = new GripArm(zalrotro, native, "r", "Right");
+            left = new GripArm(zalrotro, native, "l", "Left");
+            foreach ((int j, string prefix) in new (int, string)[] { (0, "Right"), (1, "Left") })
             {
-                nativeHand[j] = native[toe + "Hand"];
-                nativeIndex[j] = native[toe + "HandIndex1"];
-                nativeMiddle[j] = native[toe + "HandMiddle1"];
+                nativeHand[j] = native[prefix + "Hand"];
+                nativeIndex[j] = native[prefix + "HandIndex1"];
+                nativeMiddle[j] = native[prefix + "HandMiddle1"];
             }
             native.TryGetValue("Spine2", out nativeChest);
             native.TryGetValue("Neck", out nativeNeck);
             native.TryGetValue("Head", out nativeHead);
-            dictionary.TryGetValue("spine_05", out bodyChest);
-            dictionary.TryGetValue("neck_01", out bodyNeck);
-            dictionary.TryGetValue("head", out bodyHead);
+            zalrotro.TryGetValue("spine_05", out bodyChest);
+            zalrotro.TryGetValue("neck_01", out bodyNeck);
+            zalrotro.TryGetValue("head", out bodyHead);
         }
 
         /// The native and model torso frames, or none when body-relative posing is off or a bone is missing.
@@ -76,9 +76,9 @@ namespace BodyReplacer
             if (!GripData.BodyRelative || !nativeChest || !nativeNeck || !nativeHead || !bodyChest || !bodyNeck || !bodyHead)
                 return default;
 
-            (Vector3 aLat, Vector3 aNeck) = hf(left.NativeUpper.position, right.NativeUpper.position, nativeChest.position, nativeNeck.position);
-            (Vector3 bLat, Vector3 bNeck) = hf(left.Shoulder, right.Shoulder, bodyChest.position, bodyNeck.position);
-            return new GripArm.BodyFrame(aLat, aNeck, nativeNeck.position, nativeHead.position, bLat, bNeck, bodyNeck.position, bodyHead.position);
+            (Vector3 nLat, Vector3 nUp) = TorsoAxes(left.NativeUpper.position, right.NativeUpper.position, nativeChest.position, nativeNeck.position);
+            (Vector3 bLat, Vector3 bUp) = TorsoAxes(left.Shoulder, right.Shoulder, bodyChest.position, bodyNeck.position);
+            return new GripArm.BodyFrame(nLat, nUp, nativeNeck.position, nativeHead.position, bLat, bUp, bodyNeck.position, bodyHead.position);
         }
 
         internal void Reset()
@@ -201,15 +201,15 @@ namespace BodyReplacer
                 SupportEngaged = false;
                 side = 0;
             }
-            Vector3 axis = Quaternion.Inverse(nativeSocketRotation) * (left.NativeAnchor - nativeSocketPosition);
+            Vector3 anchorLocal = Quaternion.Inverse(nativeSocketRotation) * (left.NativeAnchor - nativeSocketPosition);
 
-            SupportRadial = Mathf.Sqrt(box.SqrDistance(axis));
+            SupportRadial = Mathf.Sqrt(box.SqrDistance(anchorLocal));
             SupportSmoothed = SupportParameter = 0f;
             SupportAlignment = 1f;
             SupportEngaged = SupportRadial < (SupportEngaged ? ReleaseMargin : EngageMargin);
 
             Carried(false, nativeSocketPosition, nativeSocketRotation, out Vector3 carriedPosition, out Quaternion carriedRotation);
-            Vector3 aimedHand = carriedPosition + carriedRotation * axis;
+            Vector3 aimedHand = carriedPosition + carriedRotation * anchorLocal;
             left.Support(SupportEngaged, aimedHand - (left.Anchor - left.Hand.position), left.Hand.rotation, dt);
         }
 
@@ -238,8 +238,8 @@ namespace BodyReplacer
 
             Quaternion frameRest = SupportSign > 0 ? support.Rotation : support.Rotation * Quaternion.AngleAxis(180f, Vector3.right);
             Quaternion heldShaft = Quaternion.Inverse(frameRest) * shaftRotation;
-            Vector3 vector = support.Axis * Vector3.Dot(new Vector3(heldShaft.x, heldShaft.y, heldShaft.z), support.Axis);
-            Quaternion twistRotation = new Quaternion(vector.x, vector.y, vector.z, heldShaft.w);
+            Vector3 projection = support.Axis * Vector3.Dot(new Vector3(heldShaft.x, heldShaft.y, heldShaft.z), support.Axis);
+            Quaternion twistRotation = new Quaternion(projection.x, projection.y, projection.z, heldShaft.w);
             float magnitude = Mathf.Sqrt(Quaternion.Dot(twistRotation, twistRotation));
             twistRotation = magnitude < 1e-6f ? Quaternion.identity : new Quaternion(twistRotation.x / magnitude, twistRotation.y / magnitude, twistRotation.z / magnitude, twistRotation.w / magnitude);
             float twist = Mathf.DeltaAngle(0f, 2f * Mathf.Atan2(Vector3.Dot(new Vector3(twistRotation.x, twistRotation.y, twistRotation.z), support.Axis), twistRotation.w) * Mathf.Rad2Deg);
@@ -287,7 +287,7 @@ namespace BodyReplacer
         }
 
         /// A torso's lateral and up axes; the up is projected onto the plane across the lateral.
-        internal static (Vector3 lateral, Vector3 neck) hf(Vector3 left, Vector3 right, Vector3 chest, Vector3 neck)
+        internal static (Vector3 lateral, Vector3 up) TorsoAxes(Vector3 left, Vector3 right, Vector3 chest, Vector3 neck)
         {
             Vector3 lateral = (right - left).normalized;
             Vector3 up = Vector3.ProjectOnPlane(neck - chest, lateral).normalized;

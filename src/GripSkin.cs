@@ -7,7 +7,7 @@ namespace BodyReplacer
     // the fingers of a fist mesh onto a bone of their own per hand.
     internal sealed class GripSkin
     {
-        internal int Count => this.swapped.Count;
+        internal int Count => swapped.Count;
 
         internal int Blades => !blades ? 0 : 2;
 
@@ -75,12 +75,12 @@ namespace BodyReplacer
             {
                 if (map.Count == 0) Build();
                 Transform[] bones = smr.bones;
-                Transform[] swiss = new Transform[bones.Length];
+                Transform[] proxied = new Transform[bones.Length];
                 bool changed = false;
                 for (int i = 0; i < bones.Length; i++)
                 {
-                    swiss[i] = bones[i] && map.TryGetValue(bones[i], out Transform clone) ? clone : bones[i];
-                    changed |= swiss[i] != bones[i];
+                    proxied[i] = bones[i] && map.TryGetValue(bones[i], out Transform clone) ? clone : bones[i];
+                    changed |= proxied[i] != bones[i];
                 }
                 if (changed)
                 {
@@ -98,13 +98,13 @@ namespace BodyReplacer
                             smr.sharedMesh = split.Mesh;
                             blades = true;
                             bladeRoots = split.Roots;
-                            System.Array.Resize(ref swiss, bones.Length + 2);
-                            swiss[bones.Length] = bladeBones[0];
-                            swiss[bones.Length + 1] = bladeBones[1];
+                            System.Array.Resize(ref proxied, bones.Length + 2);
+                            proxied[bones.Length] = bladeBones[0];
+                            proxied[bones.Length + 1] = bladeBones[1];
                         }
                     }
                     swapped.Add((smr, bones, smr.updateWhenOffscreen, restore));
-                    smr.bones = swiss;
+                    smr.bones = proxied;
                     // The proxies can carry vertices outside the renderer's original bounds.
                     smr.updateWhenOffscreen = true;
                     any = true;
@@ -177,7 +177,7 @@ namespace BodyReplacer
         // Per side, the connected chunks of vertices bound mainly to the hand that straddle or lie beyond the
         // knuckle line are moved onto an extra bone bound with the hand's own bind pose.
         private static readonly Dictionary<(int mesh, int right, int left), Split> Splits =
-            new Dictionary<(int mesh, int rightBone, int leftBone), Split>();
+            new Dictionary<(int mesh, int right, int left), Split>();
 
         private Split BladesOf(Mesh mesh, int right, int left, int boneCount)
         {
@@ -193,7 +193,7 @@ namespace BodyReplacer
             var bindposes = mesh.bindposes;
             if (weights.Length != vertices.Length || bindposes.Length != boneCount) return result;
 
-            bool made1 = false;
+            bool anySplit = false;
             for (int side = 0; side < 2; side++)
             {
                 int nativeHand = side == 0 ? right : left;
@@ -214,9 +214,9 @@ namespace BodyReplacer
                     if (weights[v].boneIndex0 != nativeHand || weights[v].weight0 <= 0.5f) continue;
                     Vector3 world = bindposes[nativeHand].MultiplyPoint3x4(vertices[v]);
                     height[v] = Vector3.Dot(world, normal);
-                    var key2 = ((int)Mathf.Round(world.x / weld), (int)Mathf.Round(world.y / weld), (int)Mathf.Round(world.z / weld));
-                    if (welds.TryGetValue(key2, out int prior)) parent[v] = prior;
-                    else { welds[key2] = v; parent[v] = v; }
+                    var cell = ((int)Mathf.Round(world.x / weld), (int)Mathf.Round(world.y / weld), (int)Mathf.Round(world.z / weld));
+                    if (welds.TryGetValue(cell, out int prior)) parent[v] = prior;
+                    else { welds[cell] = v; parent[v] = v; }
                 }
                 for (int tri = 0; tri + 2 < triangles.Length; tri += 3)
                 {
@@ -258,9 +258,9 @@ namespace BodyReplacer
                     weights[v] = w;
                 }
                 result.Roots[side] = normal * (thickness / count);
-                made1 = true;
+                anySplit = true;
             }
-            if (!made1) return result;
+            if (!anySplit) return result;
             var copy = Object.Instantiate(mesh);
             copy.name = mesh.name + " (zalrotro blades)";
             var poses = new Matrix4x4[boneCount + 2];
