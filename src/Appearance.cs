@@ -49,9 +49,9 @@ namespace BodyReplacer
         {
             RegisterExtra(MuscleKey);
             RegisterExtra(HideIrisKey);
-            RegisterExtra("zalrotro_tattoo_v1");
-            RegisterExtra("zalrotro_beard_v1");
-            RegisterExtra("zalrotro_hair_v1");
+            RegisterExtra(TattooChoice.Key);
+            RegisterExtra(Beards.Key);
+            RegisterExtra(CustomHairs.Key);
         }
 
         // An extra per-character setting. The visual can then read it with Extra().

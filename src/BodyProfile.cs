@@ -62,12 +62,12 @@ namespace BodyReplacer
         // Each model carries the profile its own setting enables; null when that setting is off.
         public static BodyProfile ForModel(int model) => model switch
         {
-            0 => ZalrotroSettings.MaleInquisitor ? BodyReplacerMod.MaleProfile : null,
-            1 => ZalrotroSettings.ZalrotroBody ? BodyReplacerMod.FemaleProfile : null,
+            0 => ZalrotroSettings.MaleZalrotro ? BodyReplacerMod.MaleProfile : null,
+            1 => ZalrotroSettings.FemaleZalrotro ? BodyReplacerMod.FemaleProfile : null,
             _ => null,
         };
 
         public static BodyProfile For(Player p) =>
-            p && p != null ? ForModel(p.GetPlayerModel()) : null;
+            p ? ForModel(p.GetPlayerModel()) : null;
     }
 }

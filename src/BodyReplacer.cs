@@ -29,8 +29,8 @@ namespace BodyReplacer
         internal static string BodyVariant = "female";
         internal static BodyProfile FemaleProfile;
         internal static BodyProfile MaleProfile;
-        internal static bool Replacing => ZalrotroSettings.ZalrotroBody;
-        public static bool MaleBodyShown => MaleProfile != null && ZalrotroSettings.MaleInquisitor;
+        internal static bool Replacing => ZalrotroSettings.FemaleZalrotro;
+        public static bool MaleBodyShown => MaleProfile != null && ZalrotroSettings.MaleZalrotro;
 
         internal static GameObject VisualPrefab;
 
@@ -58,9 +58,9 @@ namespace BodyReplacer
             Instance = this;
             Log = base.Logger;
             MainConfig.InitConfigs(base.Config);
-            CyvaNix.ModSettings.Translations.Load(this);
+            Translations.Load(this);
             ZalrotroSettings.Init(base.Config);
-            CyvaNix.ModSettings.ModSettings.Init(this);
+            ModSettings.Init(this);
 
             // Headless/dedicated servers have no renderer or asset bundles.
             if (GUIManager.IsHeadless())
@@ -129,15 +129,15 @@ namespace BodyReplacer
         private void Update()
         {
             ZalrotroSettings.Tick();
-            CyvaNix.ModSettings.Translations.Tick();
+            Translations.Tick();
         }
 
         private void OnDestroy()
         {
             harmony?.UnpatchSelf();
-            CyvaNix.ModSettings.Translations.Unload();
+            Translations.Unload();
             ZalrotroSettings.Dispose();
-            ZalrotroVisual.DisposeShape();
+            ZalrotroVisual.DisposeScalps();
             foreach (var follower in UnityEngine.Object.FindObjectsByType<ZalrotroVisual>(FindObjectsSortMode.None))
             {
                 follower.Restore();

@@ -11,8 +11,7 @@ namespace BodyReplacer
     {
         static void Postfix(VisEquipment __instance)
         {
-            var main = BodyReplacerMod.VisualPrefab;
-            if (!main || !__instance.m_isPlayer || __instance.m_isArmorStand || !__instance.m_bodyModel)
+            if (!BodyReplacerMod.VisualPrefab || !__instance.m_isPlayer || __instance.m_isArmorStand || !__instance.m_bodyModel)
                 return;
             var character = __instance.TryGetComponent(out Character found) ? found : null;
             var follower = __instance.GetComponent<ZalrotroVisual>();
@@ -79,8 +78,8 @@ namespace BodyReplacer
     {
         static readonly AccessTools.FieldRef<Character, ZNetView> NetView =
             AccessTools.FieldRefAccess<Character, ZNetView>("m_nview");
-        static readonly System.Action<Character, bool> SetVisible =
-            AccessTools.MethodDelegate<System.Action<Character, bool>>(AccessTools.Method(typeof(Character), "SetVisible"));
+        static readonly Action<Character, bool> SetVisible =
+            AccessTools.MethodDelegate<Action<Character, bool>>(AccessTools.Method(typeof(Character), "SetVisible"));
 
         static void Postfix(Humanoid __instance)
         {
@@ -102,20 +101,20 @@ namespace BodyReplacer
             var axisScale = collider.direction == 0 ? Mathf.Abs(scale.x) : collider.direction == 2 ? Mathf.Abs(scale.z) : Mathf.Abs(scale.y);
             var radius = collider.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z));
             var half = Mathf.Max(0f, collider.height * 0.5f * axisScale - radius);
-            var middle = t.TransformPoint(collider.center) - up * half;
+            var bottom = t.TransformPoint(collider.center) - up * half;
             var axis = up * (2f * half);
             var cameraPosition = camera.transform.position;
-            var weight = axis.sqrMagnitude > 0.000001f ? Mathf.Clamp01(Vector3.Dot(cameraPosition - middle, axis) / axis.sqrMagnitude) : 0f;
-            if (Vector3.Distance(cameraPosition, middle + axis * weight) - radius < nearPlane)
+            var weight = axis.sqrMagnitude > 0.000001f ? Mathf.Clamp01(Vector3.Dot(cameraPosition - bottom, axis) / axis.sqrMagnitude) : 0f;
+            if (Vector3.Distance(cameraPosition, bottom + axis * weight) - radius < nearPlane)
                 SetVisible(player, false);
         }
     }
 
     [HarmonyPatch(typeof(MonoUpdaters), "LateUpdate")]
-    static class ShapeAfterFollowerPatch
+    static class ScalpAfterFollowerPatch
     {
         [HarmonyPriority(Priority.Last)]
-        static void Postfix() => ZalrotroVisual.DrawShapes();
+        static void Postfix() => ZalrotroVisual.DrawScalps();
     }
 
     [HarmonyPatch(typeof(MonoUpdaters), "LateUpdate")]

@@ -140,15 +140,15 @@ namespace BodyReplacer
             Player player = character.GetComponent<Player>();
             if (player && (zdo == null || nview.IsOwner()))
             {
-                SetOrRemove(player, "zalrotro_colors_v1", look);
-                SetOrRemove(player, "zalrotro_muscle_v1", text);
+                SetOrRemove(player, Appearance.Key, look);
+                SetOrRemove(player, Appearance.MuscleKey, text);
                 VisEquipment ve = character.GetComponent<VisEquipment>();
                 if (ve) { Appearance.Mirror(player, ve); }
             }
             else if (zdo != null && nview.IsOwner())
             {
-                zdo.Set("zalrotro_colors_v1", look ?? "");
-                zdo.Set("zalrotro_muscle_v1", text);
+                zdo.Set(Appearance.Key, look ?? "");
+                zdo.Set(Appearance.MuscleKey, text);
             }
             else { return; }
 
@@ -165,7 +165,7 @@ namespace BodyReplacer
         /// <summary>The translated design names one site offers; empty for an unknown site.</summary>
         public static string[] TattooDesignNames(int area)
         {
-            if (area < 0 || area >= 5) { return Array.Empty<string>(); }
+            if (area < 0 || area >= TattooDesigns.AreaCount) { return Array.Empty<string>(); }
             return TattooDesigns.Names[area].Select(Translations.Text).ToArray();
         }
 
@@ -186,14 +186,14 @@ namespace BodyReplacer
         /// <summary>The design one site of `tattoos` has, 0 for an unknown site.</summary>
         public static int GetTattooDesign(string tattoos, int area)
         {
-            if (area < 0 || area >= 5) { return 0; }
+            if (area < 0 || area >= TattooDesigns.AreaCount) { return 0; }
             return TattooChoice.Parse(tattoos).Designs[area];
         }
 
         /// <summary>The ink index (into <see cref="TattooInkNames"/>) one site of `tattoos` uses, 0 for an unknown site.</summary>
         public static int GetTattooInk(string tattoos, int area)
         {
-            if (area < 0 || area >= 5) { return 0; }
+            if (area < 0 || area >= TattooDesigns.AreaCount) { return 0; }
             return TattooChoice.Parse(tattoos).Inks[area];
         }
 
@@ -201,7 +201,7 @@ namespace BodyReplacer
         public static string SetTattoo(string tattoos, int area, int design, int ink)
         {
             TattooChoice c = TattooChoice.Parse(tattoos);
-            if (area >= 0 && area < 5)
+            if (area >= 0 && area < TattooDesigns.AreaCount)
             {
                 c.Designs[area] = design > 0 && design <= TattooDesigns.DesignCount((TattooArea)area) ? design : 0;
                 c.Inks[area] = ink >= 0 && ink < TattooDesigns.Inks.Length ? ink : 0;
@@ -222,13 +222,13 @@ namespace BodyReplacer
             Player player = character.GetComponent<Player>();
             if (player && (zdo == null || nview.IsOwner()))
             {
-                SetOrRemove(player, "zalrotro_tattoo_v1", text);
+                SetOrRemove(player, TattooChoice.Key, text);
                 VisEquipment ve = character.GetComponent<VisEquipment>();
                 if (ve) { Appearance.Mirror(player, ve); }
             }
             else if (zdo != null && nview.IsOwner())
             {
-                zdo.Set("zalrotro_tattoo_v1", text);
+                zdo.Set(TattooChoice.Key, text);
             }
         }
 
@@ -263,13 +263,13 @@ namespace BodyReplacer
             Player player = character.GetComponent<Player>();
             if (player && (zdo == null || nview.IsOwner()))
             {
-                SetOrRemove(player, "zalrotro_hair_v1", text);
+                SetOrRemove(player, BodyReplacer.CustomHairs.Key, text);
                 VisEquipment ve = character.GetComponent<VisEquipment>();
                 if (ve) { Appearance.Mirror(player, ve); }
             }
             else if (zdo != null && nview.IsOwner())
             {
-                zdo.Set("zalrotro_hair_v1", text);
+                zdo.Set(BodyReplacer.CustomHairs.Key, text);
             }
             else { return; }
             ZalrotroVisual visual = character.GetComponent<ZalrotroVisual>();
@@ -289,13 +289,13 @@ namespace BodyReplacer
             Player player = character.GetComponent<Player>();
             if (player && (zdo == null || nview.IsOwner()))
             {
-                SetOrRemove(player, "zalrotro_hide_iris_v1", text);
+                SetOrRemove(player, Appearance.HideIrisKey, text);
                 VisEquipment ve = character.GetComponent<VisEquipment>();
                 if (ve) { Appearance.Mirror(player, ve); }
             }
             else if (zdo != null && nview.IsOwner())
             {
-                zdo.Set("zalrotro_hide_iris_v1", text);
+                zdo.Set(Appearance.HideIrisKey, text);
             }
             else { return; }
             ZalrotroVisual visual = character.GetComponent<ZalrotroVisual>();
@@ -311,7 +311,7 @@ namespace BodyReplacer
         /// <summary>One display name per beard number, with "No Beard" first.</summary>
         public static string[] BeardNames()
         {
-            return Beards.Names.Select(Translations.Text).Prepend(Translations.Text("No Beard")).ToArray();
+            return Beards.Names.Select(Translations.Text).Prepend(Translations.Text(Beards.NoBeard)).ToArray();
         }
 
         /// <summary>
@@ -328,13 +328,13 @@ namespace BodyReplacer
             Player player = character.GetComponent<Player>();
             if (player && (zdo == null || nview.IsOwner()))
             {
-                SetOrRemove(player, "zalrotro_beard_v1", text);
+                SetOrRemove(player, Beards.Key, text);
                 VisEquipment ve = character.GetComponent<VisEquipment>();
                 if (ve) { Appearance.Mirror(player, ve); }
             }
             else if (zdo != null && nview.IsOwner())
             {
-                zdo.Set("zalrotro_beard_v1", text);
+                zdo.Set(Beards.Key, text);
             }
         }
 

@@ -20,11 +20,11 @@ namespace BodyReplacer
         private static float reloadAt;
 
         internal static bool HelmetsHidden => MainConfig.hideHelmets.Value;
-        internal static bool ZalrotroBody => MainConfig.femaleZalrotro.Value;
+        internal static bool FemaleZalrotro => MainConfig.femaleZalrotro.Value;
         internal static bool BearTopShown(bool mine) => Underwear(mine);
 
         /// <summary>Whether this mod draws male Zalrotro bodies.</summary>
-        internal static bool MaleInquisitor => MainConfig.maleZalrotro != null && MainConfig.maleZalrotro.Value;
+        internal static bool MaleZalrotro => MainConfig.maleZalrotro != null && MainConfig.maleZalrotro.Value;
 
         /// <summary>
         /// Keeps the config file and starts watching it. A config file that cannot be watched still loads;
@@ -100,7 +100,7 @@ namespace BodyReplacer
             if (StyleFork.Visible) { StyleFork.current.Close(false); return; }
             string modelName = StyleFork.Open();
             if (modelName.Length > 0)
-            { ((Character)Player.m_localPlayer).Message(MessageHud.MessageType.TopLeft, modelName); }
+            { Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, modelName); }
         }
 
         private static bool IsTyping()

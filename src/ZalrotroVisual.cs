@@ -23,7 +23,7 @@ namespace BodyReplacer
         private const float HeadReach = 0.3f;   // a camera this near the head bone is inside the head
 
         // The scalp quad every visual's scalp is drawn with, and the scalp mask textures by hair asset.
-        private static Mesh shape;
+        private static Mesh scalpQuad;
         private static readonly Dictionary<string, Texture2D> scalpMasks = new Dictionary<string, Texture2D>();
 
         internal bool Active { get; private set; }
@@ -469,13 +469,13 @@ namespace BodyReplacer
         }
 
         // Each shown hairstyle's scalp, under the hair, once the poses are final.
-        internal static void DrawShapes()
+        internal static void DrawScalps()
         {
             foreach (ZalrotroVisual v in Instances)
             {
                 if (!v || !v.Active || !v.scalp || !v.hair || !v.hair.enabled || v.inHead) continue;
-                if (!shape) shape = Quad();
-                Graphics.DrawMesh(shape, v.hair.transform.localToWorldMatrix * v.scalpPlace, v.scalp, v.Visual.layer);
+                if (!scalpQuad) scalpQuad = Quad();
+                Graphics.DrawMesh(scalpQuad, v.hair.transform.localToWorldMatrix * v.scalpPlace, v.scalp, v.Visual.layer);
             }
         }
 
@@ -490,10 +490,10 @@ namespace BodyReplacer
             return mesh;
         }
 
-        internal static void DisposeShape()
+        internal static void DisposeScalps()
         {
-            if (shape) Destroy(shape);
-            shape = null;
+            if (scalpQuad) Destroy(scalpQuad);
+            scalpQuad = null;
             foreach (Texture2D mask in scalpMasks.Values)
                 if (mask) Destroy(mask);
             scalpMasks.Clear();
