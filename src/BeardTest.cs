@@ -173,10 +173,10 @@ namespace BodyReplacer
 
             if (move != Vector3.zero || grow != 0f)
             {
-                if (Beards.FitOf(beard, out Vector3 moved, out float grown))
+                if (Beards.FitOf(beard, out Vector3 fitOrigin, out float fitScale))
                 {
-                    Beards.SetFit(beard, moved + move * (MoveRate * step),
-                        Mathf.Clamp(grown + grow * ScaleRate * step, 0.5f, 2f));
+                    Beards.SetFit(beard, fitOrigin + move * (MoveRate * step),
+                        Mathf.Clamp(fitScale + grow * ScaleRate * step, 0.5f, 2f));
                     unsaved = true;
                 }
             }

@@ -186,7 +186,7 @@ internal static class Beards
 
     internal static void UnloadAll()
     {
-        foreach (ZalrotroBeard ebeard in Object.FindObjectsByType<ZalrotroBeard>(FindObjectsSortMode.None)) Object.Destroy(ebeard);
+        foreach (ZalrotroBeard beard in Object.FindObjectsByType<ZalrotroBeard>(FindObjectsSortMode.None)) Object.Destroy(beard);
         foreach (Data data in beards)
         {
             if (data.Mesh) Object.Destroy(data.Mesh);
@@ -256,8 +256,8 @@ internal static class Beards
             data.Tangents = new Vector4[count];
             for (int i = 0; i < count; i++)
             {
-                Vector3 text = new Vector3(Snorm(reader), Snorm(reader), Snorm(reader)).normalized;
-                data.Tangents[i] = new Vector4(text.x, text.y, text.z, Snorm(reader) < 0f ? -1f : 1f);
+                Vector3 tangent = new Vector3(Snorm(reader), Snorm(reader), Snorm(reader)).normalized;
+                data.Tangents[i] = new Vector4(tangent.x, tangent.y, tangent.z, Snorm(reader) < 0f ? -1f : 1f);
             }
             data.UV = new Vector2[count];
             for (int i = 0; i < count; i++) data.UV[i] = new Vector2(reader.ReadSingle(), reader.ReadSingle());
@@ -333,8 +333,8 @@ public sealed class ZalrotroBeard : MonoBehaviour
             nextRead = 0f;
         }
 
-        bool first = Time.time >= nextRead;
-        if (first) { nextRead = Time.time + ReadEvery; choice = Beards.Of(ve); }
+        bool readNow = Time.time >= nextRead;
+        if (readNow) { nextRead = Time.time + ReadEvery; choice = Beards.Of(ve); }
         int beardChoice = choice;
         SkinnedMeshRenderer from = head;
         if (beardChoice == 0 || !from) { Hide(); return; }
@@ -387,7 +387,7 @@ public sealed class ZalrotroBeard : MonoBehaviour
                 if (on.GetBlendShapeWeight(i) != weight) on.SetBlendShapeWeight(i, weight);
             }
 
-        string colors = first || !colorsKnown ? Appearance.Extra(ve, "zalrotro_colors_v1") : seenColors;
+        string colors = readNow || !colorsKnown ? Appearance.Extra(ve, Appearance.Key) : seenColors;
         if (!colorsKnown || colors != seenColors)
         {
             colorsKnown = true;
@@ -397,8 +397,8 @@ public sealed class ZalrotroBeard : MonoBehaviour
             material.SetColor(HairColorId, look.Hair);
         }
 
-        bool wanted_on = from.enabled && from.gameObject.activeInHierarchy && (ZalrotroSettings.HelmetsHidden || HelmetBeard(ve) != ItemDrop.ItemData.HelmetHairType.Hidden);
-        if (on.enabled != wanted_on) on.enabled = wanted_on;
+        bool shown = from.enabled && from.gameObject.activeInHierarchy && (ZalrotroSettings.HelmetsHidden || HelmetBeard(ve) != ItemDrop.ItemData.HelmetHairType.Hidden);
+        if (on.enabled != shown) on.enabled = shown;
         on.forceRenderingOff = from.forceRenderingOff;
     }
 

@@ -144,7 +144,7 @@ internal static class CustomHairs
 
     internal static string Of(VisEquipment ve) => Appearance.Extra(ve, Key);
 
-    internal static string Of(Player p) => p.m_customData.TryGetValue(Key, out var key) ? key : null;
+    internal static string Of(Player p) => p.m_customData.TryGetValue(Key, out var value) ? value : null;
 
     internal static void Set(Player p, string asset)
     {
@@ -159,16 +159,16 @@ internal static class CustomHairs
         {
             def.Loaded = true;
             var go = BodyReplacerMod.CharacterBundle ? BodyReplacerMod.CharacterBundle.LoadAsset<GameObject>(def.Asset) : null;
-            var mesh = go ? go.GetComponentInChildren<MeshFilter>(true) : null;
+            var filter = go ? go.GetComponentInChildren<MeshFilter>(true) : null;
             var rend = go ? go.GetComponentInChildren<MeshRenderer>(true) : null;
-            def.Mesh = mesh ? mesh.sharedMesh : null;
+            def.Mesh = filter ? filter.sharedMesh : null;
             def.Materials = rend ? Array.FindAll(rend.sharedMaterials, m => m) : Array.Empty<Material>();
             def.Material = def.Materials.Length != 0 ? def.Materials[0] : null;
             // The mesh's own transform in the prefab is kept, and Place applies the fit on top of it.
-            if (mesh)
+            if (filter)
             {
-                def.PrefabRotation = mesh.transform.localRotation;
-                def.PrefabScale = mesh.transform.localScale;
+                def.PrefabRotation = filter.transform.localRotation;
+                def.PrefabScale = filter.transform.localScale;
             }
             if (!def.Mesh || !def.Material) BodyReplacerMod.Log.LogWarning($"Hairstyle {def.Asset} is not in the bundle (or has no mesh or material).");
         }

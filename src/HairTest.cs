@@ -137,8 +137,8 @@ namespace BodyReplacer
         {
             get
             {
-                List<CustomHairs.Def> patterns = Hairs;
-                return patterns.Count == 0 ? null : patterns[((hair % patterns.Count) + patterns.Count) % patterns.Count];
+                List<CustomHairs.Def> styles = Hairs;
+                return styles.Count == 0 ? null : styles[((hair % styles.Count) + styles.Count) % styles.Count];
             }
         }
 
@@ -146,7 +146,7 @@ namespace BodyReplacer
         {
             if (dummy)
             {
-                Appearance.SetExtra(dummy, "zalrotro_hair_v1", Current?.Asset);
+                Appearance.SetExtra(dummy, CustomHairs.Key, Current?.Asset);
                 dummy.GetComponent<ZalrotroVisual>()?.UpdateAppearance();
             }
         }
@@ -212,12 +212,12 @@ namespace BodyReplacer
                 style.normal.textColor = Color.white;
             }
             CustomHairs.Def current = Current;
-            List<CustomHairs.Def> patterns = Hairs;
+            List<CustomHairs.Def> styles = Hairs;
             string help = current == null
                 ? "Body: " + (model == 1 ? "Female" : "Male") + "   (no hairstyles for this body)"
                 : string.Format(CultureInfo.InvariantCulture,
                     "Body: {0}   Hair: {1} ({2}, {3} of {4})\nScale {5:0.000}   Origin {6:0.000}  {7:0.000}  {8:0.000}   Pitch {9:0.0}   {10}",
-                    model == 1 ? "Female" : "Male", Translations.Text(current.Label), current.Asset, patterns.IndexOf(current) + 1, patterns.Count,
+                    model == 1 ? "Female" : "Male", Translations.Text(current.Label), current.Asset, styles.IndexOf(current) + 1, styles.Count,
                     current.Scale, current.Origin.x, current.Origin.y, current.Origin.z, current.Pitch,
                     current.Moved ? "(moved)" : "(built-in)");
             GUI.Box(new Rect(12f, 12f, 700f, 175f),

@@ -52,9 +52,9 @@ namespace CyvaNix.ModSettings
                 (entry.ConfigFile == null || !s_files.TryGetValue(entry.ConfigFile, out decimals)))
                 return false;
 
-            double value = System.Convert.ToDouble(entry.BoxedValue);
+            double value = Convert.ToDouble(entry.BoxedValue);
             double rounded = double.IsNaN(value) || double.IsInfinity(value)
-                ? System.Convert.ToDouble(entry.DefaultValue)
+                ? Convert.ToDouble(entry.DefaultValue)
                 : Math.Round(value, Math.Min(decimals, 15), MidpointRounding.AwayFromZero);
             object normalized = entry.SettingType == typeof(float) ? (object)(float)rounded : rounded;
             AcceptableValueBase acceptable = entry.Description?.AcceptableValues;
