@@ -11,7 +11,7 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
-// The shipped data (issue 7) through the plugin's own readers, and the plugin's start finding it.
+// The shipped data through the plugin's own readers, and the plugin's start finding it.
 public class DataTests : IDisposable
 {
     static readonly Assembly Mod = typeof(BodyReplacerMod).Assembly;

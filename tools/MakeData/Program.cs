@@ -1,7 +1,7 @@
 // MakeData: writes the mod's placeholder data in its plainest working form (blank art, one skeleton
 // throughout): the asset bundle sources in src/Assets/zalrotro_bundle/ and the embedded resources in
 // src/Resources/. Run from the repo root: dotnet run --project tools/MakeData
-// Formats: shared/formats.md and the readers in src; the bundle layout: the stand-in AssetBundle's reader.
+// Formats: the readers in src; the bundle layout: the stand-in AssetBundle's reader.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
